@@ -18,7 +18,7 @@ namespace LayoutIndicator.Indicators {
     using Forms;
     using Helpers;
     using Properties;
-    using UIAutomationClient;
+    using Interop.UIAutomationClient;
 
     public abstract class SystrayWindowsIndicator {
 

@@ -1,6 +1,4 @@
 using LayoutIndicator.App_Code.Helpers;
-using LayoutIndicator.App_Code.Helpers.WinAPI;
-using LayoutIndicator.App_Code.Enums;
 using LayoutIndicator.Forms;
 using LayoutIndicator.Helpers;
 using LayoutIndicator.Properties;

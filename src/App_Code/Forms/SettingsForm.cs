@@ -13,14 +13,11 @@ using System.Xml.Serialization;
 
 using irrKlang;
 
-using LayoutIndicator.App_Code.Actions;
 using System.Diagnostics;
 using LayoutIndicator.App_Code;
 using LayoutIndicator.Helpers;
 using LayoutIndicator.App_Code.Helpers;
 using LayoutIndicator.App_Code.Common;
-using LayoutIndicator.App_Code.Services;
-using LayoutIndicator.Forms.Actions;
 using LayoutIndicator.Indicators;
 
 namespace LayoutIndicator.App_Code.Forms

@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Threading;
+using Xunit;
+
+namespace LayoutIndicator.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Start_StaysUpAndLogs_SecondStartExitsAtOnce()
+        {
+            using (var run = new ProgramRun("<isWriteLog>True</isWriteLog>"))
+            using (Process first = run.Start())
+            {
+                try
+                {
+                    Thread.Sleep(8000);
+                    Assert.False(first.HasExited, "the program ended: " + run.Read("LayoutIndicator.startup-error.log"));
+
+                    using (Process second = run.Start())
+                    {
+                        Assert.True(second.WaitForExit(30000));
+                        Assert.Equal(0, second.ExitCode);
+                    }
+                    Assert.False(first.HasExited);
+
+                    string errors = run.Read("LayoutIndicator.startup-error.log");
+                    Assert.DoesNotContain("[UNHANDLED]", errors);
+                    Assert.DoesNotContain("[THREAD]", errors);
+                    Assert.Contains("Запуск программы", run.Read(Path.Combine("logs", DateTime.Today.ToString("yyyy-MM-dd") + ".log")));
+                }
+                finally
+                {
+                    if (!first.HasExited)
+                        first.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void SaveChecksum_WritesHashOfTheRunningExecutable_AndExits()
+        {
+            using (var run = new ProgramRun())
+            using (Process process = run.Start("-save-checksum"))
+            {
+                Assert.True(process.WaitForExit(30000));
+                Assert.Equal(0, process.ExitCode);
+
+                // Both processes run on the same runtime executable, which is the file hashed.
+                string executable = Process.GetCurrentProcess().MainModule.FileName;
+                using (var sha = SHA256.Create())
+                using (var stream = File.OpenRead(executable))
+                {
+                    string expected = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                    Assert.Equal(expected, run.Read("layoutindicator-checksum.txt"));
+                }
+            }
+        }
+    }
+}
