@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,8 +19,12 @@ namespace LayoutIndicator.Tests
         public ProgramRun(string settingsXml = null)
         {
             Directory.CreateDirectory(Folder);
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            // The program's files, not what tests running in this process left in its folder.
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(ProgramRun).Assembly.Location)))
+            {
+                if (Regex.IsMatch(file, @"\.(dll|exe|so|exe\.config)$"))
+                    File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
             if (settingsXml != null)
                 File.WriteAllText(Path.Combine(Folder, "LayoutIndicator.user.config"), "<configuration><userSettings>" + settingsXml + "</userSettings></configuration>");
         }

@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+using LayoutIndicator.Forms;
+using LayoutIndicator.Properties;
+
+namespace LayoutIndicator.Tests
+{
+    /// <summary>
+    /// The program running inside the test process the way it runs for its users: MainForm with a
+    /// message loop on a UI thread of its own, the Windows stand-in answering from a state file
+    /// and delivering the keys appended to a keys file. Tests change the stand-in's state or the
+    /// settings and watch what the program does.
+    /// </summary>
+    static class App
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "li-app-" + Guid.NewGuid().ToString("N"));
+        public static readonly string StateFile = Path.Combine(Folder, "win32-stub.state");
+        public static readonly string KeysFile = Path.Combine(Folder, "win32-stub.keys");
+        public static readonly string DataFolder = App_Code.Helpers.FileHelper.dataPath;
+
+        static MainForm form;
+
+        static App()
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(StateFile, "");
+            File.WriteAllText(KeysFile, "");
+            Environment.SetEnvironmentVariable("WIN32_STUB_STATE", StateFile);
+            Environment.SetEnvironmentVariable("WIN32_STUB_KEYS", KeysFile);
+            Settings.Default.Reset();
+            Settings.Default.Save();
+
+            // Until this static constructor ends, the UI thread touches no static member of this
+            // class: it would wait for the constructor, which waits for it.
+            var ready = new ManualResetEventSlim();
+            MainForm made = null;
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    made = new MainForm(new string[0]);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+                ready.Set();
+                if (made != null)
+                    Application.Run(made);
+            }) { IsBackground = true, Name = "UI" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            if (failure != null)
+                throw new InvalidOperationException("The program did not start", failure);
+            form = made;
+            WaitFor(() => made.IsHandleCreated && MainForm.isAppRun);
+        }
+
+        /// <summary>
+        /// Starts the program (once) and sets the stand-in's state to these name=value lines and
+        /// every setting, layout settings too, to its default, then lets the program show that.
+        /// </summary>
+        public static void Start(params string[] stateLines)
+        {
+            State(stateLines);
+            Change(settings =>
+            {
+                settings.Reset();
+                new App_Code.Helpers.LayoutSettingsStorage();
+            });
+            Run(() => MainForm._GetLayoutAndIndicate(0, 0));
+        }
+
+        public static T Run<T>(Func<T> function)
+        {
+            return (T)form.Invoke(function);
+        }
+
+        public static void Run(Action action)
+        {
+            form.Invoke(action);
+        }
+
+        public static void State(params string[] lines)
+        {
+            File.WriteAllLines(StateFile, lines);
+        }
+
+        /// <summary>
+        /// A value the stand-in holds (or the program wrote back), or null.
+        /// </summary>
+        public static string StateValue(string name)
+        {
+            return File.ReadAllLines(StateFile).Where(line => line.StartsWith(name + "=")).Select(line => line.Substring(name.Length + 1)).FirstOrDefault();
+        }
+
+        public static void SetState(string name, string value)
+        {
+            State(File.ReadAllLines(StateFile).Where(line => !line.StartsWith(name + "=")).Concat(new[] { name + "=" + value }).ToArray());
+        }
+
+        public static void Keys(params string[] lines)
+        {
+            File.AppendAllLines(KeysFile, lines);
+        }
+
+        /// <summary>
+        /// Changes settings as the settings window does: saved, applied, all indicators redrawn.
+        /// </summary>
+        public static void Change(Action<Settings> change)
+        {
+            Run(() =>
+            {
+                change(Settings.Default);
+                Settings.Default.Save();
+                MainForm.SettingsApply();
+                Helpers.IndicationManager.ForceUpdateAll();
+            });
+        }
+
+        /// <summary>
+        /// Waits, with the program running, until the condition (checked on the UI thread) holds.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (DateTime.Now < end)
+            {
+                if (form != null && form.IsHandleCreated && Run(condition))
+                    return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+    }
+}
