@@ -23,6 +23,9 @@ namespace LayoutIndicator.App_Code.Helpers
         static Point lastPointerPosition;
         static DateTime lastPointerMove = DateTime.Now;
         static bool isHiddenByTime;
+        /// <summary>
+        /// The Caps, Num and Scroll states the window was drawn with.
+        /// </summary>
         static int keyStates = -1;
 
         public static void SetLayoutView(uint layoutIndex)
@@ -36,6 +39,7 @@ namespace LayoutIndicator.App_Code.Helpers
             EnsureForm();
             if (!State.IsLayoutShowed(layoutIndex))
             {
+                keyStates = KeyStates();
                 form.Update(layoutIndex);
                 State.ShowedLayoutIndex = (int)layoutIndex;
             }
@@ -100,7 +104,7 @@ namespace LayoutIndicator.App_Code.Helpers
                 form.Hide();
             }
 
-            int states = (NativeMethods.CapsState() ? 1 : 0) | (NativeMethods.NumState() ? 2 : 0) | (NativeMethods.ScrollState() ? 4 : 0);
+            int states = KeyStates();
             if (states != keyStates)
             {
                 keyStates = states;
@@ -109,6 +113,11 @@ namespace LayoutIndicator.App_Code.Helpers
 
             if (!isHiddenByTime)
                 Place(pointer);
+        }
+
+        static int KeyStates()
+        {
+            return (NativeMethods.CapsState() ? 1 : 0) | (NativeMethods.NumState() ? 2 : 0) | (NativeMethods.ScrollState() ? 4 : 0);
         }
 
         /// <summary>
