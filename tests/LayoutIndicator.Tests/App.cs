@@ -23,6 +23,7 @@ namespace LayoutIndicator.Tests
         public static readonly string DataFolder = App_Code.Helpers.FileHelper.dataPath;
 
         static MainForm form;
+        static Exception uiFailure;
 
         static App()
         {
@@ -39,6 +40,9 @@ namespace LayoutIndicator.Tests
             var ready = new ManualResetEventSlim();
             MainForm made = null;
             Exception failure = null;
+            // As Program does, what a window's event throws is caught (else the loop would end);
+            // here the next call onto the UI thread throws it on in the test.
+            Application.ThreadException += (sender, e) => uiFailure = e.Exception;
             var thread = new Thread(() =>
             {
                 try
@@ -79,12 +83,16 @@ namespace LayoutIndicator.Tests
 
         public static T Run<T>(Func<T> function)
         {
-            return (T)form.Invoke(function);
+            T result = (T)form.Invoke(function);
+            Exception failure = Interlocked.Exchange(ref uiFailure, null);
+            if (failure != null)
+                throw new InvalidOperationException("The program failed on its UI thread", failure);
+            return result;
         }
 
         public static void Run(Action action)
         {
-            form.Invoke(action);
+            Run(() => { action(); return true; });
         }
 
         public static void State(params string[] lines)
