@@ -95,6 +95,28 @@ namespace LayoutIndicator.Tests
             Run(() => { action(); return true; });
         }
 
+        /// <summary>
+        /// Queues an action on the UI thread without waiting, for one that opens a modal box.
+        /// </summary>
+        public static void Post(Action action)
+        {
+            form.BeginInvoke(action);
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(owner);
+        }
+
+        /// <summary>
+        /// Calls an event handler of a window, as the event it is wired to would.
+        /// </summary>
+        public static void Raise(object owner, string handler, EventArgs args)
+        {
+            owner.GetType().GetMethod(handler, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(owner, new object[] { owner, args });
+        }
+
         public static void State(params string[] lines)
         {
             File.WriteAllLines(StateFile, lines);

@@ -48,9 +48,9 @@ namespace LayoutIndicator.Tests
             App.Change(settings => settings.isByTrayIndicator = true);
             App.Run(() => { SystrayWindowsIndicator.ResetCache(); _ = SystrayWindowsIndicator.CheckWithWarningAsync(); });
 
-            Func<Form> warning = () => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name.Contains("MessageBox"));
-            Assert.True(App.WaitFor(() => warning() != null, 8000));
-            Assert.False(Settings.Default.isByTrayIndicator);
+            string title = MainForm.StringsResourceManager.GetString("messageBoxWarningTitle");
+            Func<Form> warning = () => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name.Contains("MessageBox") && form.Text == title);
+            Assert.True(App.WaitFor(() => warning() != null && !Settings.Default.isByTrayIndicator, 8000));
             App.Run(() => warning().Close());
         }
 
