@@ -136,12 +136,8 @@ namespace LayoutIndicator.App_Code.Helpers
             {
                 lastCaret = caret;
                 lastCaretMove = DateTime.Now;
-                isHiddenByTime = false;
             }
-            else if (MouseIndicator.IsAutoHideDue(Settings.Default.caretAutoHideSeconds, lastCaretMove, DateTime.Now))
-            {
-                isHiddenByTime = true;
-            }
+            isHiddenByTime = MouseIndicator.IsAutoHideDue(Settings.Default.caretAutoHideSeconds, lastCaretMove, DateTime.Now);
 
             if (Settings.Default.isShowCaretByDoubleClick)
             {

@@ -96,13 +96,11 @@ namespace LayoutIndicator.App_Code.Helpers
             {
                 lastPointerPosition = pointer;
                 lastPointerMove = DateTime.Now;
-                isHiddenByTime = false;
             }
-            else if (IsAutoHideDue(Settings.Default.cursorAutoHideSeconds, lastPointerMove, DateTime.Now) && !isHiddenByTime)
-            {
-                isHiddenByTime = true;
+            bool isHideDue = IsAutoHideDue(Settings.Default.cursorAutoHideSeconds, lastPointerMove, DateTime.Now);
+            if (isHideDue && !isHiddenByTime)
                 form.Hide();
-            }
+            isHiddenByTime = isHideDue;
 
             int states = KeyStates();
             if (states != keyStates)
