@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 using LayoutIndicator.Forms;
 using LayoutIndicator.Properties;
@@ -23,6 +24,7 @@ namespace LayoutIndicator.Tests
         public static readonly string DataFolder = App_Code.Helpers.FileHelper.dataPath;
 
         static MainForm form;
+        static Thread uiThread;
         static Exception uiFailure;
 
         static App()
@@ -60,10 +62,22 @@ namespace LayoutIndicator.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
+            uiThread = thread;
+            ProgramExit.IsStarted = true;
             if (failure != null)
                 throw new InvalidOperationException("The program did not start", failure);
             form = made;
             WaitFor(() => made.IsHandleCreated && MainForm.isAppRun);
+        }
+
+        /// <summary>
+        /// Closes the program as its Exit menu item does: hooks off, windows closed, message loop
+        /// ended, so that no thread of it outlives the tests.
+        /// </summary>
+        public static void Exit()
+        {
+            form.BeginInvoke(new Action(MainForm.closeApplication));
+            uiThread.Join(10000);
         }
 
         /// <summary>
@@ -167,6 +181,26 @@ namespace LayoutIndicator.Tests
                 Thread.Sleep(50);
             }
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Every test class belongs to this collection, whose fixture closes the program once all
+    /// tests have run.
+    /// </summary>
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramExit>
+    {
+    }
+
+    public sealed class ProgramExit : IDisposable
+    {
+        public static bool IsStarted;
+
+        public void Dispose()
+        {
+            if (IsStarted)
+                App.Exit();
         }
     }
 }

@@ -17,6 +17,7 @@ namespace LayoutIndicator.Tests
     /// The Corsair keyboard lit in the layout's colour, through the SDK stand-in, whose keyboard
     /// writes its LED colours to corsair-keyboard.txt beside it.
     /// </summary>
+    [Collection("Program")]
     public class CorsairTests
     {
         static string KeyboardLine(string folder, string name)

@@ -17,6 +17,7 @@ namespace LayoutIndicator.Tests
     /// Layout detection and the tray icon: the layout the program finds, how it checks, and
     /// what blocks indication.
     /// </summary>
+    [Collection("Program")]
     public class DetectionTests
     {
         static int TrayColor() => SystrayIcon.IconBitmap.GetPixel(0, 0).ToArgb();

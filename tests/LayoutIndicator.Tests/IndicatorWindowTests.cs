@@ -15,6 +15,7 @@ namespace LayoutIndicator.Tests
     /// <summary>
     /// The windows at the mouse pointer, at the text caret and on the screen, and clicks on them.
     /// </summary>
+    [Collection("Program")]
     public class IndicatorWindowTests
     {
         static ColorForm Form(Func<ColorForm, bool> kind) => Application.OpenForms.OfType<ColorForm>().FirstOrDefault(form => !form.IsDisposed && kind(form));

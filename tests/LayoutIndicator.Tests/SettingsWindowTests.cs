@@ -17,6 +17,7 @@ namespace LayoutIndicator.Tests
     /// The settings window and its dialogs: controls that change settings, the layout grid,
     /// import/export, the interface language, the command editor, the reset and diagnostics.
     /// </summary>
+    [Collection("Program")]
     public class SettingsWindowTests
     {
         static SettingsForm Open()

@@ -14,6 +14,7 @@ namespace LayoutIndicator.Tests
     /// <summary>
     /// Sounds on a layout switch and while typing, as the irrKlang stand-in records them.
     /// </summary>
+    [Collection("Program")]
     public class SoundTests
     {
         static int Played(string record)

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace LayoutIndicator.Tests
 {
+    [Collection("Program")]
     public class StartTests
     {
         [Fact]

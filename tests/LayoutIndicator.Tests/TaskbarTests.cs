@@ -12,6 +12,7 @@ namespace LayoutIndicator.Tests
     /// Taskbar colouring: the colour form behind the taskbar, the Aero accent colour and the
     /// taskbar's transparency, as the Windows stand-in records them.
     /// </summary>
+    [Collection("Program")]
     public class TaskbarTests
     {
         const string Taskbar = "0x10030";

@@ -18,6 +18,7 @@ namespace LayoutIndicator.Tests
     /// The layout read from the system tray's language indicator through the UI Automation
     /// stand-in (libole32.so, found on LD_LIBRARY_PATH).
     /// </summary>
+    [Collection("Program")]
     public class TrayIndicatorTests
     {
         static int Read()

@@ -13,6 +13,7 @@ namespace LayoutIndicator.Tests
     /// <summary>
     /// The trial and the registration, tested behind the check: no test makes a valid code.
     /// </summary>
+    [Collection("Program")]
     public class TrialTests
     {
         [Fact]

@@ -50,7 +50,7 @@ namespace LayoutIndicator.App_Code.Forms
         private void InitializeComponent()
         {
             endTrialLabel = new Label { Name = "endTrialLabel", Text = "The trial period is over.", Location = new Point(12, 12), Size = new Size(360, 60) };
-            registerButton = new Button { Name = "registerButton", Text = "Register", Location = new Point(150, 84), Size = new Size(108, 30), TabIndex = 0, FlatStyle = FlatStyle.System };
+            registerButton = new Button { Name = "registerButton", Text = "Register", Location = new Point(84, 84), Size = new Size(174, 30), TabIndex = 0, FlatStyle = FlatStyle.System };
             exitButton = new Button { Name = "exitButton", Text = "Exit", Location = new Point(264, 84), Size = new Size(108, 30), TabIndex = 1, FlatStyle = FlatStyle.System };
             registerButton.Click += registerButton_Click;
             exitButton.Click += exitButton_Click;

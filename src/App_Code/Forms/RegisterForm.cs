@@ -59,7 +59,7 @@ namespace LayoutIndicator.App_Code.Forms
             mailTextBox = new TextBox { Name = "mailTextBox", Location = new Point(12, 34), Size = new Size(360, 23), TabIndex = 0 };
             codeLabel = new Label { Name = "codeLabel", Text = "Registration code", AutoSize = true, Location = new Point(12, 66) };
             codeTextBox = new TextBox { Name = "codeTextBox", Location = new Point(12, 88), Size = new Size(360, 23), TabIndex = 1 };
-            registerButton = new Button { Name = "registerButton", Text = "Register", Location = new Point(150, 124), Size = new Size(108, 30), TabIndex = 2, FlatStyle = FlatStyle.System };
+            registerButton = new Button { Name = "registerButton", Text = "Register", Location = new Point(84, 124), Size = new Size(174, 30), TabIndex = 2, FlatStyle = FlatStyle.System };
             cancelButton = new Button { Name = "cancelButton", Text = "Cancel", Location = new Point(264, 124), Size = new Size(108, 30), TabIndex = 3, FlatStyle = FlatStyle.System, DialogResult = DialogResult.Cancel };
             registerButton.Click += registerButton_Click;
             cancelButton.Click += cancelButton_Click;

@@ -1204,7 +1204,6 @@ namespace LayoutIndicator.App_Code.Forms
             this.productRegisterLabel.FlatStyle = FlatStyle.System;
             this.productRegisterLabel.Location = new Point(16, 52);
             this.productRegisterLabel.Name = "productRegisterLabel";
-            this.aboutTextLabel.FlatStyle = FlatStyle.System;
             this.aboutTextLabel.Location = new Point(16, 84);
             this.aboutTextLabel.Name = "aboutTextLabel";
             this.aboutTextLabel.Size = new Size(712, 60);
