@@ -92,7 +92,13 @@ namespace LayoutIndicator.Tests
                 settings.Reset();
                 new App_Code.Helpers.LayoutSettingsStorage();
             });
-            Run(() => MainForm._GetLayoutAndIndicate(0, 0));
+            // The pointer rests in a corner, off where the programs that tests start as processes
+            // open their windows: Mono's pointer query fails in a loop over a window that goes.
+            Run(() =>
+            {
+                Cursor.Position = new System.Drawing.Point(1279, 1);
+                MainForm._GetLayoutAndIndicate(0, 0);
+            });
         }
 
         public static T Run<T>(Func<T> function)

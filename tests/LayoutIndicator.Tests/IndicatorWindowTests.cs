@@ -102,6 +102,12 @@ namespace LayoutIndicator.Tests
             ColorForm label = App.Run(() => MainForm.screenLableColorFormList.Single());
             Assert.True(App.Run(() => label.IsScreenLabel && label.Visible && label.ScreenLabelText == "IV"));
             Assert.Equal(new Point(1280 - label.Width, 0), App.Run(() => label.Location));
+
+            // With the Caps rule the name is in lower case while Caps is off, upper case while on.
+            App.Change(settings => settings.isChangeLabelOnCaps = true);
+            Assert.Equal("iv", App.Run(() => label.ScreenLabelText));
+            App.SetState("caps", "1");
+            Assert.True(App.WaitFor(() => label.ScreenLabelText == "IV"));
         }
 
         [Fact]
