@@ -278,6 +278,8 @@ STUB_EXPORT BOOL PostMessageW(void *h, unsigned msg, uintptr_t wparam, intptr_t 
 static pthread_mutex_t hook_mu = PTHREAD_MUTEX_INITIALIZER;
 static kbd_proc kbd_hooks[MAX_HOOKS];
 static int kbd_started;
+static unsigned kbd_gen;          /* a key thread runs while the generation it was started with stands */
+static pthread_t kbd_tid;
 static long kbd_offset;
 static volatile unsigned char held[256];
 
@@ -314,13 +316,24 @@ static void deliver_line(const char *line)
     }
 }
 
+/* Ends a hook's thread and waits for it, unless the hook is removed from that thread itself. */
+static void end_thread(pthread_t t)
+{
+    if (pthread_equal(t, pthread_self())) pthread_detach(t);
+    else pthread_join(t, NULL);
+}
+
 static void *kbd_thread(void *arg)
 {
     char *line = NULL;
     size_t cap = 0;
-    (void)arg;
+    unsigned gen = (unsigned)(uintptr_t)arg;
     for (;;) {
         usleep(30000);
+        pthread_mutex_lock(&hook_mu);
+        int live = kbd_started && kbd_gen == gen;
+        pthread_mutex_unlock(&hook_mu);
+        if (!live) break;
         FILE *f = fopen(keys_path(), "r");
         struct stat st;
         if (!f) { kbd_offset = 0; continue; }
@@ -333,6 +346,7 @@ static void *kbd_thread(void *arg)
         }
         fclose(f);
     }
+    free(line);
     return NULL;
 }
 
@@ -346,10 +360,8 @@ STUB_EXPORT void *SetWindowsHookExW(int id, kbd_proc proc, void *hmod, unsigned 
         if (!kbd_hooks[i]) { kbd_hooks[i] = proc; handle = (void *)(uintptr_t)(KBD_HOOK_BASE + i + 1); }
     if (handle && !kbd_started) {
         struct stat st;
-        pthread_t t;
         kbd_offset = stat(keys_path(), &st) == 0 ? st.st_size : 0;
-        kbd_started = pthread_create(&t, NULL, kbd_thread, NULL) == 0;
-        if (kbd_started) pthread_detach(t);
+        kbd_started = pthread_create(&kbd_tid, NULL, kbd_thread, (void *)(uintptr_t)kbd_gen) == 0;
     }
     pthread_mutex_unlock(&hook_mu);
     return handle;
@@ -362,7 +374,13 @@ STUB_EXPORT BOOL UnhookWindowsHookEx(void *hook)
     pthread_mutex_lock(&hook_mu);
     BOOL ok = kbd_hooks[i] != NULL;
     kbd_hooks[i] = NULL;
+    int last = kbd_started;
+    for (int j = 0; j < MAX_HOOKS; j++)
+        if (kbd_hooks[j]) last = 0;
+    if (last) { kbd_started = 0; kbd_gen++; }   /* the last hook gone: the key thread ends */
+    pthread_t t = kbd_tid;
     pthread_mutex_unlock(&hook_mu);
+    if (last) end_thread(t);
     return ok;
 }
 
@@ -382,7 +400,7 @@ STUB_EXPORT short GetKeyState(int vk)
 /* ---- WinEvent hook: EVENT_SYSTEM_FOREGROUND from the state ---- */
 
 struct fg_id { uintptr_t hwnd; unsigned pid; stub_rect r; };
-struct wev { int active; unsigned gen, min, max; wev_proc proc; struct fg_id last; };
+struct wev { int active; unsigned gen, min, max; wev_proc proc; struct fg_id last; pthread_t tid; };
 static struct wev wevs[MAX_HOOKS];
 
 static void fg_identity(struct fg_id *id)
@@ -423,15 +441,13 @@ STUB_EXPORT void *SetWinEventHook(unsigned min, unsigned max, void *hmod, wev_pr
     pthread_mutex_lock(&hook_mu);
     for (int i = 0; i < MAX_HOOKS && !handle; i++) {
         if (wevs[i].active) continue;
-        pthread_t t;
         unsigned gen = wevs[i].gen + 1;
         wevs[i] = (struct wev){.active = 1, .gen = gen, .min = min, .max = max, .proc = proc};
         fg_identity(&wevs[i].last);
-        if (pthread_create(&t, NULL, wev_thread, (void *)(uintptr_t)(gen << 8 | i)) != 0) {
+        if (pthread_create(&wevs[i].tid, NULL, wev_thread, (void *)(uintptr_t)(gen << 8 | i)) != 0) {
             wevs[i].active = 0;
             break;
         }
-        pthread_detach(t);
         handle = (void *)(uintptr_t)(WEV_HOOK_BASE + i + 1);
     }
     pthread_mutex_unlock(&hook_mu);
@@ -445,6 +461,8 @@ STUB_EXPORT BOOL UnhookWinEvent(void *hook)
     pthread_mutex_lock(&hook_mu);
     BOOL ok = wevs[i].active;
     wevs[i].active = 0;
+    pthread_t t = wevs[i].tid;
     pthread_mutex_unlock(&hook_mu);
+    if (ok) end_thread(t);   /* the hook's thread ends before the call returns */
     return ok;
 }

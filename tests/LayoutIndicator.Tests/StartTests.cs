@@ -42,6 +42,42 @@ namespace LayoutIndicator.Tests
         }
 
         [Fact]
+        public void ExitFromTheTrayMenu_EndsTheProcess_AfterKeysWentThroughTheHooks()
+        {
+            // Events mode: the WinEvent hooks run beside the keyboard hook.
+            using (var run = new ProgramRun("<isCheckByEvents>True</isCheckByEvents><isCheckByTimer>False</isCheckByTimer>"))
+            using (Process tray = Process.Start("trayer", "--edge top --align right --widthtype request --height 32 --transparent false"))
+            using (Process program = run.Start())
+            {
+                try
+                {
+                    Thread.Sleep(8000);
+                    File.AppendAllText(Path.Combine(run.Folder, "win32-stub.keys"), "down 65\nup 65\ndown 20\nup 20\n");
+                    Assert.True(App.WaitFor(() => run.Read("win32-stub.state").Contains("caps=1")));
+
+                    // The tray icon's menu: its last item is Exit.
+                    Tool("xdotool", "mousemove 1268 12 click 3");
+                    Thread.Sleep(1500);
+                    Tool("xdotool", "key Up Return");
+                    Assert.True(program.WaitForExit(5000), "the program stays after Exit");
+                    Assert.Equal(0, program.ExitCode);
+                }
+                finally
+                {
+                    if (!program.HasExited)
+                        program.Kill();
+                    tray.Kill();
+                }
+            }
+        }
+
+        static void Tool(string name, string arguments)
+        {
+            using (Process tool = Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false }))
+                tool.WaitForExit();
+        }
+
+        [Fact]
         public void SaveChecksum_WritesHashOfTheRunningExecutable_AndExits()
         {
             using (var run = new ProgramRun())
