@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Resources;
 using System.Windows.Forms;
 
@@ -35,8 +36,9 @@ namespace LayoutIndicator.Forms
 
         private void AdvancesSettings_Load(object sender, EventArgs e)
         {
-            int width = dataGridView.Columns.GetColumnsWidth(DataGridViewElementStates.Displayed);
-            // The form width follows the total width of the displayed columns.
+            // Summed by hand: Mono's GetColumnsWidth answers 0 whatever the filter.
+            int width = dataGridView.Columns.Cast<DataGridViewColumn>().Where(column => column.Visible).Sum(column => column.Width);
+            // The form width follows the total width of the visible columns.
             Width = width + 69;
         }
         private void InitializeDataGridView()

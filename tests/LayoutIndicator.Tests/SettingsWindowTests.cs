@@ -33,7 +33,8 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void SettingsWindow_OpensWithEveryTab_AndItsControlsChangeSettingsAndIndicators()
         {
-            App.Start();
+            App.Start("caps=0");
+            App.Change(settings => { settings.isByState = true; settings.isByCapsState = true; });
             SettingsForm form = Open();
             Assert.Equal(new[] { "Основные", "Мышь и каретка", "Индикатор на экране", "Исключения", "О программе" },
                 App.Run(() => App.Field<TabControl>(form, "settingsTabControl").TabPages.Cast<TabPage>().Take(5).Select(tab => tab.Text).ToArray()));
@@ -52,6 +53,13 @@ namespace LayoutIndicator.Tests
             Assert.Contains("<isCheckByEvents>True</isCheckByEvents>", file);
             Assert.Contains("&lt;string&gt;notepad&lt;/string&gt;", file);
             Assert.Equal(new[] { "notepad" }, App.Run(() => App.Field<ListBox>(form, "exclusionsListBox").Items.Cast<string>().ToArray()));
+
+            // The chosen check mode runs at once: on system events a bare Caps change is not
+            // followed, a foreground change is.
+            App.SetState("caps", "1");
+            Assert.False(App.WaitFor(() => MainForm.currentLayoutIndex == 1, 1000));
+            App.SetState("foreground_pid", "4242");
+            Assert.True(App.WaitFor(() => MainForm.currentLayoutIndex == 1));
             App.Run(() => form.Close());
             Assert.False(form.IsDisposed);
         }
@@ -99,7 +107,9 @@ namespace LayoutIndicator.Tests
             Assert.True(App.Run(() => SettingsForm.ExportSettingsToFile(file, false)));
 
             App.Start();
+            App.Change(settings => MainForm.EnsureLayoutSettingsStorage().GetByIndex(0).primaryColor = Color.Lime);
             Assert.True(App.Run(() => SettingsForm.ImportSettingsFromFile(file, false)));
+            Assert.Equal(Color.RoyalBlue.ToArgb(), App.Run(() => MainForm.taskbarColorFormList[0].BackColor.ToArgb()));
             Settings saved = Settings.Default;
             Assert.Equal(25u, saved.taskbarTrancparency);
             Assert.Equal(-7, saved.cursorFormXOffset);
@@ -123,6 +133,7 @@ namespace LayoutIndicator.Tests
             App.Run(() => language.SelectedIndex = 1);
             Assert.True(App.WaitFor(() => form.Text == "Settings" && paint.Text == "Color the taskbar"));
             Assert.Equal("Settings", App.Run(() => SystemTrayMenu.systrayIcon.ContextMenuStrip.Items[0].Text));
+            Assert.Equal("Settings", App.Run(() => App.Field<DataGridView>(form, "layoutDataGrid").Rows[0].Cells[3].Value));
 
             App.Run(() => language.SelectedIndex = 2);
             Assert.True(App.WaitFor(() => form.Text == "الإعدادات" && paint.RightToLeft == RightToLeft.Yes));
@@ -153,12 +164,19 @@ namespace LayoutIndicator.Tests
             Assert.Equal("echo right", Settings.Default.clickCommandRight);
             Assert.True(Settings.Default.isClickCommandRightActive);
 
-            App.Change(settings => settings.timerDelay = 900);
+            App.Change(settings =>
+            {
+                settings.timerDelay = 900;
+                MainForm.EnsureLayoutSettingsStorage().GetByIndex(0).primaryColor = Color.Lime;
+                MainForm.EnsureLayoutSettingsStorage().saveToSettings();
+            });
             AdvancesSettingsForm advanced = App.Run(() => { var f = new AdvancesSettingsForm(); f.Show(); return f; });
             App.Post(() => CorsairTests.Choose(advanced, 5, "True"));
             Assert.True(App.WaitFor(() => MessageBox() != null));
             App.Run(() => { MessageBox().Close(); advanced.Close(); });
             Assert.Equal(200u, Settings.Default.timerDelay);
+            Assert.Equal(Color.RoyalBlue.ToArgb(), App.Run(() => MainForm.EnsureLayoutSettingsStorage().GetByIndex(0).primaryColor.ToArgb()));
+            Assert.Equal(Color.RoyalBlue.ToArgb(), App.Run(() => MainForm.taskbarColorFormList[0].BackColor.ToArgb()));
             Assert.Equal("", Settings.Default.clickCommandRight);
             Assert.False(Settings.Default.isClickCommandRightActive);
         }

@@ -89,6 +89,15 @@ namespace LayoutIndicator.Tests
         }
 
         [Fact]
+        public void Aero_WithoutComposition_FallsBackToTheColourForm()
+        {
+            App.Start("caps=0", "dwm_composition=0");
+            App.Change(settings => settings.isUseAero = true);
+            Assert.True(App.WaitFor(() => Band()?.Visible == true && Band().BackColor.ToArgb() == LayoutColor(0)));
+            Assert.Null(App.StateValue("accent." + Taskbar));
+        }
+
+        [Fact]
         public void Transparency_ReachesTheTaskbarAsItsAlpha_AndTheOldOneComesBack()
         {
             StartWithCaps(settings => settings.taskbarTrancparency = 40);

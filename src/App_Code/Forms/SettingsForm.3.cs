@@ -425,8 +425,10 @@ namespace LayoutIndicator.App_Code.Forms
                 if (!layoutSettingsListFlag) 
                     Settings.Default["layoutSettingsList"] = "";
 
-                // Reloaded last so it sees every value written above.
+                // Reloaded last so it sees every value written above; the indicators then show
+                // the imported per-layout settings.
                 MainForm.EnsureLayoutSettingsStorage().loadFromSettings();
+                IndicationManager.ForceUpdateAll();
                 MainForm.Log("Настройки успешно загружены", "");
                 return true;
             }
