@@ -22,6 +22,8 @@ namespace LayoutIndicator.Tests
             App.Start();
             Assert.False(App.Run(() => Crypto.registerApplication("user@example.com", "0000-0000-0000-0000-0000")));
             Assert.False(App.Run(() => Crypto.registerApplication("", "")));
+            // The mail's code as the program derives it (what an export writes) registers nothing.
+            Assert.False(App.Run(() => Crypto.registerApplication("user@example.com", Crypto.makeRegistrationCodeByMail("user@example.com"))));
             Assert.False(Settings.Default.isRegister);
             Assert.Equal("", Settings.Default.ownerMail);
             Assert.False(App.Run(() => MainForm.IsTrialExpired()));

@@ -48,15 +48,25 @@ namespace LayoutIndicator.App_Code.Helpers
         }
 
         /// <summary>
-        /// The registration code of a mail: the first 10 bytes of a SHA-256 over the trimmed,
-        /// lower-case mail, as five groups of four hexadecimal digits.
+        /// The product's registration secret is not part of this source either. While this
+        /// placeholder stands in its place, no mail has a registration code.
+        /// </summary>
+        const string RegistrationSecretPlaceholder = "REGISTRATION_SECRET_PLACEHOLDER";
+        static readonly string RegistrationSecret = RegistrationSecretPlaceholder;
+
+        /// <summary>
+        /// The registration code of a mail: the first 10 bytes of a SHA-256 over the registration
+        /// secret and the trimmed, lower-case mail, as five groups of four hexadecimal digits;
+        /// empty while the secret is the placeholder.
         /// </summary>
         public static string makeRegistrationCodeByMail(string mail)
         {
+            if (RegistrationSecret == RegistrationSecretPlaceholder)
+                return "";
             string normalized = (mail ?? "").Trim().ToLowerInvariant();
             using (var sha = SHA256.Create())
             {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes("LayoutIndicator/registration/" + normalized));
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(RegistrationSecret + "/" + normalized));
                 var code = new StringBuilder();
                 for (int i = 0; i < 10; i++)
                 {
@@ -70,12 +80,13 @@ namespace LayoutIndicator.App_Code.Helpers
 
         /// <summary>
         /// Registers the program to the mail when the code is that mail's code; a wrong code
-        /// changes nothing.
+        /// changes nothing, and an empty expected code matches no code.
         /// </summary>
         public static bool registerApplication(string mail, string code)
         {
-            if (string.IsNullOrWhiteSpace(mail) || code == null ||
-                !string.Equals(makeRegistrationCodeByMail(mail), code.Trim(), StringComparison.OrdinalIgnoreCase))
+            string expected = makeRegistrationCodeByMail(mail);
+            if (string.IsNullOrWhiteSpace(mail) || code == null || expected.Length == 0 ||
+                !string.Equals(expected, code.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 log("Код регистрации не подходит");
                 return false;
