@@ -331,7 +331,7 @@ static void *kbd_thread(void *arg)
     for (;;) {
         usleep(30000);
         pthread_mutex_lock(&hook_mu);
-        int live = kbd_started && kbd_gen == gen;
+        int live = kbd_gen == gen;
         pthread_mutex_unlock(&hook_mu);
         if (!live) break;
         FILE *f = fopen(keys_path(), "r");

@@ -101,6 +101,21 @@ namespace LayoutIndicator.Tests
             });
         }
 
+        /// <summary>
+        /// Starts the program (as Start does, Caps off unless the state lines say otherwise) with
+        /// the layout read from Caps Lock (on = layout 1) and these further settings.
+        /// </summary>
+        public static void StartWithCaps(Action<Settings> change = null, params string[] stateLines)
+        {
+            Start(stateLines.Length > 0 ? stateLines : new[] { "caps=0" });
+            Change(settings =>
+            {
+                settings.isByState = true;
+                settings.isByCapsState = true;
+                change?.Invoke(settings);
+            });
+        }
+
         public static T Run<T>(Func<T> function)
         {
             T result = (T)form.Invoke(function);

@@ -47,8 +47,7 @@ namespace LayoutIndicator.Tests
         public void AdvancedSettingsEntry_LightsTheKeyboardInTheLayoutColour_AndOffDisconnects()
         {
             const int corsairRow = 4;
-            App.Start("caps=0");
-            App.Change(settings => { settings.isByState = true; settings.isByCapsState = true; });
+            App.StartWithCaps();
             string colour0 = Hex(App.Run(() => MainForm.EnsureLayoutSettingsStorage().PrimaryColorByIndex(0)));
             string colour1 = Hex(App.Run(() => MainForm.EnsureLayoutSettingsStorage().PrimaryColorByIndex(1)));
 

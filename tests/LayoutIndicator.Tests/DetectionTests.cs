@@ -28,8 +28,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void TrayIcon_ShowsLayoutColour_AndFollowsCapsAtTheNextTimerTick()
         {
-            App.Start("caps=0");
-            App.Change(settings => { settings.isByState = true; settings.isByCapsState = true; });
+            App.StartWithCaps();
             Assert.True(App.WaitFor(() => Shows(0)));
             Assert.NotEqual(App.Run(() => LayoutColor(0)), App.Run(() => LayoutColor(1)));
 
@@ -42,11 +41,8 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void KeyUpMode_ChecksOnlyWhenAKeyGoesUp()
         {
-            App.Start("caps=0");
-            App.Change(settings =>
+            App.StartWithCaps(settings =>
             {
-                settings.isByState = true;
-                settings.isByCapsState = true;
                 settings.isCheckByTimer = false;
                 settings.isCheckByKeyUp = true;
             });
@@ -66,14 +62,11 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void EventsMode_ChecksWhenTheForegroundWindowChanges()
         {
-            App.Start("caps=0", "foreground_pid=1");
-            App.Change(settings =>
+            App.StartWithCaps(settings =>
             {
-                settings.isByState = true;
-                settings.isByCapsState = true;
                 settings.isCheckByTimer = false;
                 settings.isCheckByEvents = true;
-            });
+            }, "caps=0", "foreground_pid=1");
             Assert.True(App.WaitFor(() => Shows(0)));
 
             App.SetState("caps", "1");
@@ -85,11 +78,8 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void FlagMode_ShowsTheChosenFlag_OrTheCodeBadge()
         {
-            App.Start("caps=0");
-            App.Change(settings =>
+            App.StartWithCaps(settings =>
             {
-                settings.isByState = true;
-                settings.isByCapsState = true;
                 settings.isShowFlags = true;
                 MainForm.EnsureLayoutSettingsStorage().GetByIndex(0).flagCode = "RU";
             });
@@ -138,11 +128,8 @@ namespace LayoutIndicator.Tests
         public void SwitchCommand_RunsWhenTheLayoutChangesToIt()
         {
             string output = Path.Combine(App.Folder, "switched.txt");
-            App.Start("caps=0");
-            App.Change(settings =>
+            App.StartWithCaps(settings =>
             {
-                settings.isByState = true;
-                settings.isByCapsState = true;
                 MainForm.EnsureLayoutSettingsStorage().GetByIndex(1).switchCommand = $"sh -c \"echo switched >> '{output}'\"";
             });
             Assert.True(App.WaitFor(() => Shows(0)));

@@ -33,11 +33,8 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void PointerWindow_FollowsThePointer_ShowsTheLayout_AndHidesWhenThePointerRests()
         {
-            App.Start("caps=0");
-            App.Change(settings =>
+            App.StartWithCaps(settings =>
             {
-                settings.isByState = true;
-                settings.isByCapsState = true;
                 settings.cursorFormXOffset = 10;
                 settings.cursorFormYOffset = 20;
                 settings.cursorAutoHideSeconds = 1;

@@ -33,8 +33,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void SettingsWindow_OpensWithEveryTab_AndItsControlsChangeSettingsAndIndicators()
         {
-            App.Start("caps=0");
-            App.Change(settings => { settings.isByState = true; settings.isByCapsState = true; });
+            App.StartWithCaps();
             SettingsForm form = Open();
             Assert.Equal(new[] { "Основные", "Мышь и каретка", "Индикатор на экране", "Исключения", "О программе" },
                 App.Run(() => App.Field<TabControl>(form, "settingsTabControl").TabPages.Cast<TabPage>().Take(5).Select(tab => tab.Text).ToArray()));

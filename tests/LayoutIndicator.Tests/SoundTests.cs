@@ -29,15 +29,12 @@ namespace LayoutIndicator.Tests
         public void SwitchSound_PlaysTheChosenSoundAtItsVolume_OnASwitchAndFromTheTestButton()
         {
             const string record = "sound=switch:bell volume=0.70 length=150ms";
-            App.Start("caps=1");
-            App.Change(settings =>
+            App.StartWithCaps(settings =>
             {
-                settings.isByState = true;
-                settings.isByCapsState = true;
                 Layout(0).isPlaySoundOnSwitch = true;
                 Layout(0).soundSwitchFileKey = "bell";
                 Layout(0).switchVolume = 70;
-            });
+            }, "caps=1");
             Assert.True(App.WaitFor(() => MainForm.currentLayoutIndex == 1));
             int before = Played(record);
 

@@ -21,17 +21,6 @@ namespace LayoutIndicator.Tests
         static ColorForm Band() => MainForm.taskbarColorFormList.Count > 0 ? MainForm.taskbarColorFormList[0] : null;
         static int LayoutColor(uint index) => MainForm.EnsureLayoutSettingsStorage().PrimaryColorByIndex(index).ToArgb();
 
-        static void StartWithCaps(Action<Properties.Settings> change = null)
-        {
-            App.Start("caps=0");
-            App.Change(settings =>
-            {
-                settings.isByState = true;
-                settings.isByCapsState = true;
-                change?.Invoke(settings);
-            });
-        }
-
         static string Accent(Color color)
         {
             return $"2,0x{(color.A << 24) | (color.B << 16) | (color.G << 8) | color.R:x8}";
@@ -40,7 +29,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void ColourForm_CoversTheTaskbarInTheLayoutColour_AndHidesWhenPaintingIsOff()
         {
-            StartWithCaps();
+            App.StartWithCaps();
             Assert.True(App.WaitFor(() => Band()?.Visible == true && Band().BackColor.ToArgb() == LayoutColor(0)));
             Assert.Equal(TaskbarBounds, App.Run(() => Band().Bounds));
 
@@ -56,7 +45,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void BackingForm_IsPlacedUnderTheDesktopView_AtTheTaskbarRectangle()
         {
-            StartWithCaps();
+            App.StartWithCaps();
             Assert.True(App.WaitFor(() => Band()?.Visible == true));
             App.Run(() =>
             {
@@ -70,7 +59,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void Aero_SetsTheAccentColourAsAbgr_AndClearsOnlyWhatItPainted()
         {
-            StartWithCaps(settings => settings.isUseAero = true);
+            App.StartWithCaps(settings => settings.isUseAero = true);
             Color colour0 = Color.FromArgb(App.Run(() => LayoutColor(0)));
             Assert.True(App.WaitFor(() => App.StateValue("accent." + Taskbar) == Accent(colour0)));
             Assert.False(App.Run(() => Band()?.Visible == true));
@@ -100,7 +89,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void Transparency_ReachesTheTaskbarAsItsAlpha_AndTheOldOneComesBack()
         {
-            StartWithCaps(settings => settings.taskbarTrancparency = 40);
+            App.StartWithCaps(settings => settings.taskbarTrancparency = 40);
             Assert.Equal("153", App.StateValue("taskbar_alpha"));
 
             App.Run(() => TaskbarIndicator.ReturnOldTransparency());
@@ -110,7 +99,7 @@ namespace LayoutIndicator.Tests
         [Fact]
         public void LayoutWithoutIndicator_TurnsTheColouringOff()
         {
-            StartWithCaps(settings => settings.isUseAero = true);
+            App.StartWithCaps(settings => settings.isUseAero = true);
             Assert.True(App.WaitFor(() => App.StateValue("accent." + Taskbar)?.StartsWith("2,") == true));
 
             App.Change(settings => MainForm.EnsureLayoutSettingsStorage().GetByIndex(1).isNoIndicator = true);
