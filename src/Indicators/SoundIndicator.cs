@@ -144,7 +144,7 @@ namespace LayoutIndicator.Indicators
                 // Existing files are never overwritten.
                 if (!File.Exists(filePath))
                 {
-                    Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(assemblyName);
+                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(assemblyName))
                     using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
                     {
                         stream.CopyTo(fileStream);

@@ -355,6 +355,7 @@ namespace LayoutIndicator.Indicators {
 
                 if (fastNode != null) {
                     _systemIndicatorNode = fastNode;
+                    elementFound = true;
                     return _systemIndicatorNode;
                 }
 
@@ -511,8 +512,9 @@ namespace LayoutIndicator.Indicators {
         }
         /// <summary>
         /// Goes at most maxDepth levels below element, so with the default of 5 a node at depth 5
-        /// is returned without children. Children in another process than their parent are skipped,
-        /// and so are children whose properties throw.
+        /// is returned without children. Children in another process than their parent, and children
+        /// whose properties throw, are not walked: each stays as "<inaccessible>" with no Element, so
+        /// positions among a node's children stay raw-view positions for the fast path.
         /// </summary>
         private static ElementNode BuildElementTree(IUIAutomationElement element, int depth = 0, int maxDepth = 5) {
             Worker.VerifyAccess();
@@ -530,10 +532,13 @@ namespace LayoutIndicator.Indicators {
                 var children = AutomationHelpers.ChildrenList(element);
                 foreach (var child in children) {
                     try {
-                        if (child.CurrentProcessId != element.CurrentProcessId) { continue; }
+                        if (child.CurrentProcessId != element.CurrentProcessId) {
+                            node.AddChild(new ElementNode { Name = "<inaccessible>" });
+                            continue;
+                        }
                         node.AddChild(BuildElementTree(child, depth + 1, maxDepth));
                     } catch {
-                        continue;
+                        node.AddChild(new ElementNode { Name = "<inaccessible>" });
                     }
                 }
             } catch {
@@ -722,8 +727,9 @@ namespace LayoutIndicator.Indicators {
         }
         /// <summary>
         /// Also records the indicator's path from the taskbar root by putting root's own position
-        /// in front of the path found inside root (see CombinePath). With no prefix the relative
-        /// path is stored as is. On a miss the previous full path is left untouched.
+        /// in front of the path found inside root (see CombinePath). With an empty prefix the
+        /// relative path is stored as is; with a null prefix root's position is unknown, so no full
+        /// path is kept. On a miss the previous full path is left untouched.
         /// </summary>
         private static ElementNode SystemIndicatorFromTree(
             ElementNode root,
@@ -735,7 +741,9 @@ namespace LayoutIndicator.Indicators {
                 return node;
             }
 
-            _systemIndicatorFullPath = rootPathPrefix == null || rootPathPrefix.Length == 0
+            _systemIndicatorFullPath = rootPathPrefix == null
+                ? null
+                : rootPathPrefix.Length == 0
                 ? _systemIndicatorPath.ToArray()
                 : CombinePath(rootPathPrefix, _systemIndicatorPath);
 

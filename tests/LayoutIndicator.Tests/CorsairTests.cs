@@ -86,7 +86,7 @@ namespace LayoutIndicator.Tests
         }
 
         [Fact]
-        public void Keyboard_SendsALayoutOnce_NothingWhileOff_AndReadsTheDeviceAndItsLeds()
+        public void Keyboard_SendsALayoutOnce_NothingWhileOff_ReadsTheDeviceAndItsLeds_AndConnectsAgainAfterTheSessionEnds()
         {
             App.Start();
             CorsairKeyboard keyboard = App.Run(() =>
@@ -112,6 +112,18 @@ namespace LayoutIndicator.Tests
             Assert.False(keyboard.SetLayoutColor(0, Color.Blue));
             Assert.Equal("#FF0000FF", KeyboardLine(App.DataFolder, "all"));
             Assert.True(keyboard.SetLayoutColor(1, Color.Blue));
+
+            // The SDK ends the session, as when its service stops: the keyboard is no longer
+            // connected, and Connect connects it again.
+            global::App_Code.Corsair.CorsairLib.CorsairApi.CorsairDisconnect();
+            Assert.False(keyboard.isConnected());
+            using (var connected = new ManualResetEventSlim())
+            {
+                keyboard.Connect(connected.Set);
+                Assert.True(connected.Wait(8000));
+            }
+            Assert.True(keyboard.SetLayoutColor(0, Color.Lime));
+            Assert.Equal("#00FF00FF", KeyboardLine(App.DataFolder, "all"));
             Assert.True(keyboard.Disconnect());
             App.Change(settings => settings.isCorsairSupport = false);
         }

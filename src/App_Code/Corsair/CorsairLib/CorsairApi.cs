@@ -92,7 +92,7 @@ namespace App_Code.Corsair.CorsairLib
 
             // GetManifestResourceStream returns null when no resource has this name. CopyTo then
             // throws.
-            Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath);
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
             using (FileStream output = new FileStream(dllPath, FileMode.Create))
             {
                 stream.CopyTo(output);

@@ -100,6 +100,11 @@ namespace App_Code.Corsair.CorsairSDK
             try
             {
                 CorsairError ret = CorsairGetLedPositions(id, CORSAIR_DEVICE_LEDCOUNT_MAX, unmanagedArray, ref size);
+                // On an error nothing is cached, so the next access asks the SDK again.
+                if (ret != CorsairError.Success)
+                {
+                    throw new Exception($"CorsairGetLedPositions: {ret}");
+                }
                 // This is assigned before the loop so that the ledPositions getter below returns
                 // this array instead of calling loadLedPosition again.
                 cachedLedPositions = new CorsairLedPosition[size];
@@ -172,14 +177,12 @@ namespace App_Code.Corsair.CorsairSDK
         
 
         /// <summary>
-        /// Only a transition to CSS_Connected is stored. Disconnect sets CSS_Closed itself.
+        /// Every reported state is stored, so a session the SDK reports lost or closed reads as not
+        /// connected and Connect connects again. Disconnect sets CSS_Closed itself.
         /// </summary>
         private void StateChangedHandler(IntPtr context, ref CorsairSessionStateChanged eventData)
         {
-            if (eventData.state == CorsairSessionState.CSS_Connected)
-            {
-                this.state = CorsairSessionState.CSS_Connected;
-            }
+            this.state = eventData.state;
         }
 
         /// <summary>
@@ -232,8 +235,8 @@ namespace App_Code.Corsair.CorsairSDK
             try
             {
                 isConnectDo = true;
-                // The catch below covers only starting the task. Exceptions thrown inside the task
-                // body are not caught there.
+                // The catch below covers only starting the task. An exception thrown inside the
+                // task body reaches the continuation, which fails the attempt.
                 Task.Run(() =>
                 {
                     var connectResult = CorsairConnect(stateChangedHandler, IntPtr.Zero);
@@ -262,7 +265,12 @@ namespace App_Code.Corsair.CorsairSDK
                     log("connect true");
                     isConnectDo = false;
                     success?.Invoke();
-                });
+                }).ContinueWith(task =>
+                {
+                    log($"Ошибка при соединении с клавиатурой: {task.Exception.InnerException.Message}");
+                    fail?.Invoke();
+                    isConnectDo = false;
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
@@ -329,7 +337,7 @@ namespace App_Code.Corsair.CorsairSDK
                         CorsairLedColor[] ledColors = new CorsairLedColor[size];
                         for (int i = 0; i < size; i++)
                         {
-                            ledColors[i] = ledColorPtr[i];
+                            ledColors[i] = *ledColorPtr;
                         }
 
                         // Every LED gets the same colour. Its id comes from ledPositions at the
@@ -375,10 +383,14 @@ namespace App_Code.Corsair.CorsairSDK
                 return false;
             }
 
-            // This is recorded before SetColor runs. If SetColor fails, later calls with the same
-            // index are still skipped.
-            State.ShowedLayoutIndex = (int)layoutIndex;
-            return SetColor(color);
+            // Recorded only when SetColor succeeds, so a failed layout is sent again on the next
+            // call.
+            bool isSet = SetColor(color);
+            if (isSet)
+            {
+                State.ShowedLayoutIndex = (int)layoutIndex;
+            }
+            return isSet;
         }
 
         public bool isConnectDo;
