@@ -19,6 +19,12 @@ namespace LayoutIndicator
         private const string ChecksumFileName = "layoutindicator-checksum.txt";
 
         /// <summary>
+        /// Set while this thread logs a first-chance exception.
+        /// </summary>
+        [ThreadStatic]
+        private static bool isLoggingFirstChance;
+
+        /// <summary>
         /// Appends "dd-MM-yy HH:mm:ss.fff| text" with a CRLF line ending to
         /// &lt;ProductName&gt;.startup-error.log in the data folder. The folder is created first
         /// because this can run before anything else has made it.
@@ -110,10 +116,17 @@ namespace LayoutIndicator
                     SaveChecksumAndExit();
                 }
 
-                // Fires for every exception thrown, including ones caught later. The empty catch
-                // matters because an exception escaping this handler would raise the event again.
+                // Fires for every exception thrown, including ones caught later, and so also for one
+                // thrown while logging, before the empty catch below takes it. The flag makes that
+                // nested call return, so a log that cannot be written does not recurse.
                 AppDomain.CurrentDomain.FirstChanceException += (s, e) =>
                 {
+                    if (isLoggingFirstChance)
+                    {
+                        return;
+                    }
+
+                    isLoggingFirstChance = true;
                     try
                     {
                         if (!ShouldLogFirstChanceException(e.Exception))
@@ -127,6 +140,10 @@ namespace LayoutIndicator
                     }
                     catch
                     {
+                    }
+                    finally
+                    {
+                        isLoggingFirstChance = false;
                     }
                 };
                 AppDomain.CurrentDomain.UnhandledException += (s, e) =>

@@ -104,7 +104,9 @@ namespace LayoutIndicator.Forms
         private void ComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             var comboBox = (ComboBox)sender;
-            string selectedValue = comboBox.SelectedItem.ToString();
+            // The reused editing box can fire with no item selected; bool.Parse then fails in the
+            // try below, and nothing is stored.
+            string selectedValue = comboBox.SelectedItem?.ToString();
 
             // The current row relies on the grid rows staying in settingsList order.
             int rowSelectedIndex = dataGridView.CurrentCell.RowIndex;

@@ -199,7 +199,7 @@ namespace LayoutIndicator.Forms
                 // In backing mode the window becomes a popup re-parented into the desktop's
                 // SHELLDLL_DefView window under Progman, so it lives in the desktop layer rather
                 // than above other windows.
-                NativeMethods.SetWindowLong(handle, GWL_STYLE, windowLong | WS_POPUP | WS_VISIBLE | WS_CLIPSIBLINGS);
+                NativeMethods.SetWindowLong(handle, GWL_STYLE, (uint)(windowLong & ~WS_CAPTION & ~WS_THICKFRAME) | WS_POPUP | WS_VISIBLE | WS_CLIPSIBLINGS);
 
                 int windowLongEx = NativeMethods.GetWindowLong(handle, GWL_EXSTYLE);
                 NativeMethods.SetWindowLong(handle, GWL_EXSTYLE, windowLongEx | (settings.isHideForAltTab ? WS_EX_TOOLWINDOW : 0));
@@ -895,7 +895,10 @@ namespace LayoutIndicator.Forms
                 // Shifting by the negative bounds moves the text's top-left onto the form origin,
                 // for example bounds at (3,7) are drawn at (0,0).
                 e.Graphics.TranslateTransform(-bounds.X, -bounds.Y);
-                e.Graphics.FillPath(new SolidBrush(LabelColor), this.getScreenLabelShape());
+                using (var brush = new SolidBrush(LabelColor))
+                {
+                    e.Graphics.FillPath(brush, this.getScreenLabelShape());
+                }
                 e.Graphics.Restore(state);
             }
             else if (IsScreenFrame)

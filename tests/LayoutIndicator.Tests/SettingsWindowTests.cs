@@ -99,7 +99,7 @@ namespace LayoutIndicator.Tests
                 settings.isShowFlags = true;
                 settings.clickCommandLeft = "xdg-open /tmp";
                 settings.screenLabelFont = new Font(FontFamily.GenericSansSerif, 30.5f, FontStyle.Italic);
-                settings.exclusionsList = new StringCollection { "a.exe", "b" };
+                settings.exclusionsList = new StringCollection { "C:\\Apps\\new.exe", "b" };
                 MainForm.EnsureLayoutSettingsStorage().GetByIndex(0).alternativeText = "<ø & \\>";
                 MainForm.EnsureLayoutSettingsStorage().saveToSettings();
             });
@@ -117,7 +117,7 @@ namespace LayoutIndicator.Tests
             Assert.Equal("xdg-open /tmp", saved.clickCommandLeft);
             Assert.Equal(30.5f, saved.screenLabelFont.Size);
             Assert.Equal(FontStyle.Italic, saved.screenLabelFont.Style);
-            Assert.Equal(new[] { "a.exe", "b" }, saved.exclusionsList.Cast<string>().ToArray());
+            Assert.Equal(new[] { "C:\\Apps\\new.exe", "b" }, saved.exclusionsList.Cast<string>().ToArray());
             Assert.Equal("<ø & \\>", App.Run(() => MainForm.EnsureLayoutSettingsStorage().GetByIndex(0).alternativeText));
         }
 

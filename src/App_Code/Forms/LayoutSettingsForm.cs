@@ -280,7 +280,7 @@ namespace LayoutIndicator.App_Code.Forms
                 // background.
                 if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
                 {
-                    e.Graphics.FillRectangle(new SolidBrush(Color.LightGray), e.Bounds);
+                    e.Graphics.FillRectangle(Brushes.LightGray, e.Bounds);
                 }
 
                 var _flagImage = ImageHelper.removeTransparentPixels((Image)flagImage, imageToDraw, 48);
@@ -291,6 +291,7 @@ namespace LayoutIndicator.App_Code.Forms
 
             // The label is drawn last, so it lies on top of the image and any fill.
             e.Graphics.DrawString(cutStr(itemToDraw), myFont, Brushes.Black, e.Bounds.Left + 2, e.Bounds.Top + 2);
+            myFont.Dispose();
         }
         #endregion
 

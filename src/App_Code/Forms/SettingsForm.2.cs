@@ -274,7 +274,7 @@ namespace LayoutIndicator.App_Code.Forms
                     exclusionsListBox.Items.Add(s);
 
             langChangeComboBox.SelectedIndex = (int) Properties.Settings.Default.currentLangIndex;
-            bool isCursorIndicatorDisabled = !isShowMPLabel.Checked && !isShowFlags.Checked;
+            bool isCursorIndicatorDisabled = !isShowMPLabel.Checked && !Properties.Settings.Default.isShowFlags;
             MPFlySizeLabel.Enabled = cursorIndicatorSizeLabel.Enabled = caretSizeValueLabel.Enabled = MPFlySizeBar.Enabled = isCursorIndicatorDisabled;
             cursorIndicatorGroupBox.Enabled = isShowMPFly.Checked;
             caretIndicatorGroupBox.Enabled = isShowCaretFly.Checked;

@@ -358,11 +358,11 @@ namespace LayoutIndicator.App_Code.Forms
                                 break;
                             case "StringCollection":
                                 var serializer = new System.Xml.Serialization.XmlSerializer(typeof(StringCollection));
-                                // Removes the literal \r and \n sequences and every remaining
-                                // backslash, turning escaped quotes back into plain ones before
-                                // the XML is read.
+                                // The text still holds its JSON escapes. Read as a JSON string
+                                // literal, it comes back exactly, backslashes in paths included,
+                                // before the XML is read.
                                 var textReader =
-                                    new StringReader(varValue.Replace("\\r", "").Replace("\\n", "").Replace("\\", ""));
+                                    new StringReader((string)JsonValue.Parse("\"" + varValue + "\""));
                                 var exclusionsListValue = (StringCollection) serializer.Deserialize(textReader);
                                 Settings.Default[varName] = exclusionsListValue;
                                 break;
@@ -750,7 +750,7 @@ namespace LayoutIndicator.App_Code.Forms
                 {
                     if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
                     {
-                        e.Graphics.FillRectangle(new SolidBrush(Color.LightGray), e.Bounds);
+                        e.Graphics.FillRectangle(Brushes.LightGray, e.Bounds);
                     }
 
                     var image = ImageHelper.removeTransparentPixels(flagImage, flagKey);
@@ -766,6 +766,7 @@ namespace LayoutIndicator.App_Code.Forms
                     e.Graphics.DrawString(toKey(langValue), font, Brushes.Black, e.Bounds.Left + 2,
                         e.Bounds.Top + 2);
                 }
+                font.Dispose();
             }
         }
 

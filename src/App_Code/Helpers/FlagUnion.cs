@@ -52,7 +52,8 @@ namespace LayoutIndicator.App_Code.Helpers
 
         public async Task init()
         {
-            await Task.Run(() =>
+            // The combo boxes belong to the settings form's UI thread, so the work is invoked there.
+            await Task.Run(() => settingsForm.Invoke((Action)(() =>
             {
                 if (comboList.Count == 0)
                 {
@@ -116,7 +117,7 @@ namespace LayoutIndicator.App_Code.Helpers
                 {
                     log("Ошибка при инициализации комбобоксов флага: " + e.Message + " " + e.StackTrace);
                 }
-            });
+            })));
         }
 
         public void setFromSettings()

@@ -64,7 +64,9 @@ namespace LayoutIndicator.App_Code.Helpers {
 				// after.
 				using (var icon = Icon.FromHandle(bmpPtr)) {
 					var newIcon = (Icon)icon.Clone();
+					var oldIcon = SystemTrayMenu.systrayIcon.Icon;
 					SystemTrayMenu.systrayIcon.Icon = newIcon;
+					oldIcon?.Dispose();
 					NativeMethods.DestroyIcon(bmpPtr);
 				}
 			}
@@ -89,7 +91,9 @@ namespace LayoutIndicator.App_Code.Helpers {
 				if (SystemTrayMenu.systrayIcon.Icon.Handle != bmpPtr) {
 					using (var icon = Icon.FromHandle(bmpPtr)) {
 						var newIcon = (Icon)icon.Clone();
+						var oldIcon = SystemTrayMenu.systrayIcon.Icon;
 						SystemTrayMenu.systrayIcon.Icon = newIcon;
+						oldIcon?.Dispose();
 						NativeMethods.DestroyIcon(bmpPtr);
 					}
 				}

@@ -132,9 +132,9 @@ namespace LayoutIndicator.App_Code.Helpers {
 			try {
 				MainForm.mainForm()?.EnsureTaskbarColorFormsInitialized();
 				// Forms and taskbars are paired by position: form i backs taskbar i. Forms with no
-				// taskbar at their index are skipped.
+				// taskbar at their index, and null entries, are skipped.
 				foreach (var val in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
-					if (!TaskbarCollection.IsValidIndex(val.index))
+					if (!TaskbarCollection.IsValidIndex(val.index) || val.value == null)
 						continue;
 					var colorForm = val.value;
 					var taskbarWindow = TaskbarCollection.ByIndex(val.index);
@@ -303,13 +303,13 @@ namespace LayoutIndicator.App_Code.Helpers {
 
 		public static void hideAll() {
 			foreach (var cf in MainForm.taskbarColorFormList) {
-				cf.Hide();
+				cf?.Hide();
 			}
 		}
 
 		internal static void closeAll() {
 			foreach (var cf in MainForm.taskbarColorFormList) {
-				cf.Close();
+				cf?.Close();
 			}
 		}
 	}
