@@ -114,8 +114,9 @@ namespace LayoutIndicator.Tests
             Assert.True(keyboard.SetLayoutColor(1, Color.Blue));
 
             // The SDK ends the session, as when its service stops: the keyboard is no longer
-            // connected, and Connect connects it again.
-            global::App_Code.Corsair.CorsairLib.CorsairApi.CorsairDisconnect();
+            // connected, and Connect connects it again. Called in a lambda, which Mono compiles
+            // (and binds to the SDK) only now that the SDK file exists.
+            App.Run(() => global::App_Code.Corsair.CorsairLib.CorsairApi.CorsairDisconnect());
             Assert.False(keyboard.isConnected());
             using (var connected = new ManualResetEventSlim())
             {
