@@ -58,19 +58,17 @@ namespace LayoutIndicator.Forms
 
             dataGridView.Columns.Add(settingValueColumn);
 
-            foreach (string s in settingsList)
+            foreach (string settingName in settingsList)
             {
                 DataGridViewRow row = new DataGridViewRow();
-                string value = MainForm.StringsResourceManager.GetString(s);
-                row.Cells.Add(new DataGridViewTextBoxCell { Value = value});
+                row.Cells.Add(new DataGridViewTextBoxCell { Value = MainForm.StringsResourceManager.GetString(settingName)});
                 
                 var comboBoxCell = new DataGridViewComboBoxCell(); 
                 comboBoxCell.Items.AddRange("True", "False");
                 // If reading the setting throws, the cell is left without a value.
                 try
                 {
-                    object values = Settings.Default[s];
-                    comboBoxCell.Value = values.ToString();
+                    comboBoxCell.Value = Settings.Default[settingName].ToString();
                 }
                 catch
                 {

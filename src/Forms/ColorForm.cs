@@ -167,24 +167,23 @@ namespace LayoutIndicator.Forms
             // construction.
             if (settings == null) settings = new ColorFormCreateSettings();
              
-            var form = this;
-            form.ShowInTaskbar = false;
-            form.settings = settings;
+            ShowInTaskbar = false;
+            this.settings = settings;
 
-            form.IsScreenLabel  = settings.isScreenLabelForm;
-            form.IsScreenFrame = settings.isScreenFrameForm;
-            if (form.IsScreenLabel)
+            IsScreenLabel  = settings.isScreenLabelForm;
+            IsScreenFrame = settings.isScreenFrameForm;
+            if (IsScreenLabel)
             {
                 // TransparencyKey makes every LimeGreen pixel see-through, so only the filled text
                 // path stays visible. A LabelColor of LimeGreen would make the text vanish.
-                form.BackColor = Color.LimeGreen;
-                form.TransparencyKey = Color.LimeGreen;
+                BackColor = Color.LimeGreen;
+                TransparencyKey = Color.LimeGreen;
             }
 
             // Reading Handle creates the native window here, so settings must already be assigned
             // above. CreateParams and OnHandleCreated both read settings, and with null they would
             // add no extended styles.
-            var handle = form.Handle;
+            var handle = Handle;
 
             // A disabled window receives no mouse or keyboard input.
             if (!settings.isEnable) { NativeMethods.EnableWindow(handle, false); }
@@ -205,15 +204,15 @@ namespace LayoutIndicator.Forms
                 NativeMethods.SetWindowLong(handle, GWL_EXSTYLE, windowLongEx | (settings.isHideForAltTab ? WS_EX_TOOLWINDOW : 0));
 
                 var progmanHandle = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "Progman", null);
-                progmanHandle = NativeMethods.FindWindowEx(progmanHandle, IntPtr.Zero, "SHELLDLL_DefView", null);
-                NativeMethods.SetParent(handle, progmanHandle);
+                var desktopViewHandle = NativeMethods.FindWindowEx(progmanHandle, IntPtr.Zero, "SHELLDLL_DefView", null);
+                NativeMethods.SetParent(handle, desktopViewHandle);
 
                 ShowInTaskbar = false;
             }
             else
             {
-                form.FormBorderStyle = FormBorderStyle.None;
-                form.TopMost = true;
+                FormBorderStyle = FormBorderStyle.None;
+                TopMost = true;
             }
 
             // Zero size keeps the form invisible until Update or a placement call gives it real
@@ -251,8 +250,8 @@ namespace LayoutIndicator.Forms
                 {
                     flyLabel.MouseDown += new MouseEventHandler(Label_MouseDown);
                 }
-                form.Controls.Add(flyLabel);
-                form._flyLabel = flyLabel;
+                Controls.Add(flyLabel);
+                _flyLabel = flyLabel;
             }
             
             this.Hide();
@@ -283,8 +282,8 @@ namespace LayoutIndicator.Forms
 
         internal void moveOnTaskBar(Window taskBarWindow)
         {
-            var taskBarSize = taskBarWindow.Size;
-            MainForm.setPosition(this, taskBarSize.Left, taskBarSize.Top, taskBarSize.Width, taskBarSize.Height, true);
+            var taskBarBounds = taskBarWindow.Size;
+            MainForm.setPosition(this, taskBarBounds.Left, taskBarBounds.Top, taskBarBounds.Width, taskBarBounds.Height, true);
         }
 
         internal void PlaceAsTaskbarBacking(Window taskBarWindow, bool show = true)
@@ -294,7 +293,7 @@ namespace LayoutIndicator.Forms
                 return;
             }
 
-            var taskBarSize = taskBarWindow.Size;
+            var taskBarBounds = taskBarWindow.Size;
             var flags = SWP_NOACTIVATE;
             if (show) flags |= SWP_SHOWWINDOW;
 
@@ -321,20 +320,20 @@ namespace LayoutIndicator.Forms
             NativeMethods.SetWindowPos(
                 Handle,
                 taskBarWindow.Handle,
-                taskBarSize.Left,
-                taskBarSize.Top,
-                taskBarSize.Width,
-                taskBarSize.Height,
+                taskBarBounds.Left,
+                taskBarBounds.Top,
+                taskBarBounds.Width,
+                taskBarBounds.Height,
                 flags);
         }
 
         internal bool IsOnTaskBar(Window taskBarWindow)
         {
-            var taskBarSize = taskBarWindow.Size;
-            return Left == taskBarSize.Left
-                && Top == taskBarSize.Top
-                && Right == taskBarSize.Right
-                && Bottom == taskBarSize.Bottom;
+            var taskBarBounds = taskBarWindow.Size;
+            return Left == taskBarBounds.Left
+                && Top == taskBarBounds.Top
+                && Right == taskBarBounds.Right
+                && Bottom == taskBarBounds.Bottom;
         }
 
         internal void PlaceBehindTaskbar(Window taskBarWindow, bool show = false)
@@ -344,11 +343,11 @@ namespace LayoutIndicator.Forms
                 return;
             }
 
-            var taskBarSize = taskBarWindow.Size;
+            var taskBarBounds = taskBarWindow.Size;
             // The origin is always (0,0), with only the taskbar's size taken over. For example, a
             // 1920x40 taskbar gives (0,0,1920,40). The rectangle is remembered so that
             // IsPlacedBehindTaskbar can compare against it without querying the window.
-            var bounds = new Rectangle(0, 0, taskBarSize.Width, taskBarSize.Height);
+            var bounds = new Rectangle(0, 0, taskBarBounds.Width, taskBarBounds.Height);
             var flags = SWP_NOACTIVATE;
             if (show) flags |= SWP_SHOWWINDOW;
 
@@ -370,8 +369,8 @@ namespace LayoutIndicator.Forms
                 return false;
             }
 
-            var taskBarSize = taskBarWindow.Size;
-            var bounds = new Rectangle(0, 0, taskBarSize.Width, taskBarSize.Height);
+            var taskBarBounds = taskBarWindow.Size;
+            var bounds = new Rectangle(0, 0, taskBarBounds.Width, taskBarBounds.Height);
             // Only the size can differ, because both rectangles always start at (0,0).
             return _lastTaskbarBounds.Value == bounds;
         }
@@ -384,24 +383,23 @@ namespace LayoutIndicator.Forms
                 return;
             }
 
-            var form = this;
 
             // Only mouse and caret forms are updated here, and they are hidden when both fly
             // indicators are off in the settings.
             if (!(settings.isMouseForm || settings.isCaretForm)) { return; }
             if (!(Properties.Settings.Default.isShowMPFly || Properties.Settings.Default.isShowCaretFly))
             {
-                form.Hide();
+                Hide();
                 return;
             }
 
             var transparency = updateSetting?.transparency ?? Properties.Settings.Default.MPFlyTransparency;
             // Transparency is a percentage, so 25 gives Opacity 0.75 and 100 makes the form fully
             // transparent.
-            form.Opacity = 1d - (transparency / 100d);
+            Opacity = 1d - (transparency / 100d);
 
             
-            if (!form.Controls.ContainsKey(FlyLabelName))
+            if (!Controls.ContainsKey(FlyLabelName))
             {
                 Console.WriteLine($"Ошибка! На Color-форме нет контрола {FlyLabelName}");
             }
@@ -424,7 +422,7 @@ namespace LayoutIndicator.Forms
                 lock (_locker)
                 {
                     var layout = MainForm.EnsureLayoutSettingsStorage().GetByIndex(layoutIndex);
-                    form.BackColor = (layout.isUseAlternativeColor) ? MainForm.EnsureLayoutSettingsStorage().FlyBackgroundColorByIndex(layoutIndex) :
+                    BackColor = (layout.isUseAlternativeColor) ? MainForm.EnsureLayoutSettingsStorage().FlyBackgroundColorByIndex(layoutIndex) :
                                                                              MainForm.EnsureLayoutSettingsStorage().PrimaryColorByIndex(layoutIndex);
                     bool capsState = NativeMethods.CapsState();
                     bool scrollState = NativeMethods.ScrollState();
@@ -451,28 +449,28 @@ namespace LayoutIndicator.Forms
                             // A "|" separator is added only after non-empty text. For example,
                             // layout "EN" with Caps and Num on gives "EN|caps|num", and with only
                             // key states it gives "caps|num".
-                            Func<string> conc = () => (labelText.Length == 0) ? "" : "|";
+                            Func<string> separator = () => (labelText.Length == 0) ? "" : "|";
                             if (Properties.Settings.Default.isShowMPCaps & capsState)
-                                labelText = labelText + conc() + "caps";
+                                labelText = labelText + separator() + "caps";
                             if (Properties.Settings.Default.isShowMPScroll & scrollState)
-                                labelText = labelText + conc() + "scroll";
+                                labelText = labelText + separator() + "scroll";
                             if (Properties.Settings.Default.isShowMPNum & numState)
-                                labelText = labelText + conc() + "num";
+                                labelText = labelText + separator() + "num";
                         }
                         _flyLabel.Text = labelText;
 
                         _flyLabel.Location = zeroPoint;
                         _flyLabel.Show();
-                        form.Width = _flyLabel.Width;
-                        form.Height = _flyLabel.Height;
+                        Width = _flyLabel.Width;
+                        Height = _flyLabel.Height;
                     }
                     else
                     {
                         _flyLabel.Hide();
                         // With no text to show, the form is a plain coloured square of MPFlySize,
                         // or of the size passed in updateSetting.
-                        form.Width = (int)(updateSetting == null ? LayoutIndicator.Properties.Settings.Default.MPFlySize : updateSetting.size);
-                        form.Height = (int)(updateSetting == null ? LayoutIndicator.Properties.Settings.Default.MPFlySize : updateSetting.size);
+                        Width = (int)(updateSetting == null ? LayoutIndicator.Properties.Settings.Default.MPFlySize : updateSetting.size);
+                        Height = (int)(updateSetting == null ? LayoutIndicator.Properties.Settings.Default.MPFlySize : updateSetting.size);
                     }
                 }
             }
@@ -538,7 +536,7 @@ namespace LayoutIndicator.Forms
                         
                         // Resize and clip come first and IsPictureReady is set after them, because
                         // OnPaint draws nothing until IsPictureReady is true.
-                        form.ClientSize = _flagImage.Size;
+                        ClientSize = _flagImage.Size;
                         ClipFormToImageSize(_flagImage.Size);
                         IsPictureReady = true;
                         if (needRepaint)
@@ -621,12 +619,12 @@ namespace LayoutIndicator.Forms
                 windowLong | WS_POPUP | WS_VISIBLE | WS_CLIPSIBLINGS);
 
             IntPtr progmanHandle = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "Progman", null);
-            progmanHandle = NativeMethods.FindWindowEx(progmanHandle, IntPtr.Zero, "SHELLDLL_DefView", null);
+            IntPtr desktopViewHandle = NativeMethods.FindWindowEx(progmanHandle, IntPtr.Zero, "SHELLDLL_DefView", null);
             // SetParent is skipped when the desktop view window is not found, leaving the current
             // parent unchanged.
-            if (progmanHandle != IntPtr.Zero)
+            if (desktopViewHandle != IntPtr.Zero)
             {
-                NativeMethods.SetParent(Handle, progmanHandle);
+                NativeMethods.SetParent(Handle, desktopViewHandle);
             }
 
             SendToBack();

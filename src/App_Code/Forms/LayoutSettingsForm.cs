@@ -118,7 +118,7 @@ namespace LayoutIndicator.App_Code.Forms
         /// Order matters here: the sound lists must be filled before SetState, because SetState
         /// picks their selection by looking up the saved key in Items.
         /// </summary>
-        private void LayoutSettingsForm_LoadAsync(object sender, EventArgs e)
+        private void LayoutSettingsForm_Load(object sender, EventArgs e)
         {
             Text = SystemLanguage.ByIndex((uint)layoutIndex).LayoutName;
             MainForm.localizeControlOnForm(this);
@@ -162,15 +162,15 @@ namespace LayoutIndicator.App_Code.Forms
             log("initSoundsComboBox");
             // The two true arguments create the set if it isn't loaded yet, and fall back to
             // parent cultures, up to the neutral resources, when the current culture has none.
-            var pResourceSet = resourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
-            if (pResourceSet == null)
+            var resourceSet = resourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
+            if (resourceSet == null)
             {
                 log("resourceSet is null");
                 return;
             }
 
             // get all resource text/string key-value pairing and add them to the dropdown
-            foreach (DictionaryEntry o in pResourceSet) comboBox.Items.Add(o.Key.ToString());
+            foreach (DictionaryEntry o in resourceSet) comboBox.Items.Add(o.Key.ToString());
 
             // The width is measured again each time the list opens, not once here.
             comboBox.DropDown +=
@@ -180,15 +180,15 @@ namespace LayoutIndicator.App_Code.Forms
 
         private void FixComboBoxDpiRendering(ComboBox comboBox)
         {
-            var _Font = new Font("Consolas", 2);
-            using (var _Bitmap = new Bitmap(100, 100))
-            using (var _Gfx = System.Drawing.Graphics.FromImage(_Bitmap))
+            var font = new Font("Consolas", 2);
+            using (var bitmap = new Bitmap(100, 100))
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
                 for (var i = 0; i < comboBox.Items.Count; i++)
                 {
-                    var _Args = new DrawItemEventArgs(_Gfx, _Font,
+                    var args = new DrawItemEventArgs(graphics, font,
                         new Rectangle(0, 0, 100, 100),
                         i, DrawItemState.Selected);
-                    flagComboBox_DrawItem(comboBox, _Args);
+                    flagComboBox_DrawItem(comboBox, args);
                 }
             comboBox.Invalidate();
         }
@@ -202,9 +202,9 @@ namespace LayoutIndicator.App_Code.Forms
             log("InitFlagComboBox");
             MainForm.Scheduler.Schedule(() =>
             {
-                var pResourceSet = this.flagResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
+                var resourceSet = this.flagResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
 
-                if (pResourceSet == null)
+                if (resourceSet == null)
                 {
                     log("resourceSet is null");
                     return;
@@ -216,7 +216,7 @@ namespace LayoutIndicator.App_Code.Forms
 
                 // The list is sorted, so the selection step below relies on "__auto" sorting ahead
                 // of every flag key and sitting at index 0.
-                foreach (DictionaryEntry o in pResourceSet) flagComboBox.Items.Add(o.Key.ToString());
+                foreach (DictionaryEntry o in resourceSet) flagComboBox.Items.Add(o.Key.ToString());
 
                 var flagCode = settings.flagCode;
 
@@ -255,20 +255,20 @@ namespace LayoutIndicator.App_Code.Forms
             // For the auto entry, the image name is the layout's two-letter code in upper case.
             // When the index is at or past SystemLanguage.Count(), the name is null and no image
             // is drawn.
-            var auto = this.layoutIndex < SystemLanguage.Count() ? SystemLanguage.TwoLettersByIndex((uint)this.layoutIndex)?.ToUpper() : null;
-            var imageToDraw = itemToDraw == "__auto" ? auto : itemToDraw;
+            var autoFlagKey = this.layoutIndex < SystemLanguage.Count() ? SystemLanguage.TwoLettersByIndex((uint)this.layoutIndex)?.ToUpper() : null;
+            var flagKey = itemToDraw == "__auto" ? autoFlagKey : itemToDraw;
             // When no resource has that name, GetObject returns null and the entry shows only its
             // label.
-            var flagImage = imageToDraw != null ? this.flagResourceManager.GetObject(imageToDraw) : null;
+            var flagImage = flagKey != null ? this.flagResourceManager.GetObject(flagKey) : null;
 
-            Font myFont = new Font(SystemFonts.MessageBoxFont.FontFamily, 8, FontStyle.Regular, GraphicsUnit.Point);
+            Font font = new Font(SystemFonts.MessageBoxFont.FontFamily, 8, FontStyle.Regular, GraphicsUnit.Point);
 
 
             // Keeps at most five characters and lower-cases them. For example, "__auto" becomes
             // "__aut" and is shown as "auto", while "RU" shows as "ru".
-            Func<string, string> cutStr = (_value) =>
+            Func<string, string> cutStr = (text) =>
             {
-                var result = _value.Length > 5 ? _value.Substring(0, 5) : _value;
+                var result = text.Length > 5 ? text.Substring(0, 5) : text;
                 if (result == "__aut")
                     result = "auto";
                 return result.ToLower();
@@ -283,15 +283,15 @@ namespace LayoutIndicator.App_Code.Forms
                     e.Graphics.FillRectangle(Brushes.LightGray, e.Bounds);
                 }
 
-                var _flagImage = ImageHelper.removeTransparentPixels((Image)flagImage, imageToDraw, 48);
+                var trimmedFlag = ImageHelper.removeTransparentPixels((Image)flagImage, flagKey, 48);
 
-                e.Graphics.DrawImage(_flagImage, e.Bounds.Left + 45, e.Bounds.Top, _flagImage.Width, _flagImage.Height);
+                e.Graphics.DrawImage(trimmedFlag, e.Bounds.Left + 45, e.Bounds.Top, trimmedFlag.Width, trimmedFlag.Height);
 
             }
 
             // The label is drawn last, so it lies on top of the image and any fill.
-            e.Graphics.DrawString(cutStr(itemToDraw), myFont, Brushes.Black, e.Bounds.Left + 2, e.Bounds.Top + 2);
-            myFont.Dispose();
+            e.Graphics.DrawString(cutStr(itemToDraw), font, Brushes.Black, e.Bounds.Left + 2, e.Bounds.Top + 2);
+            font.Dispose();
         }
         #endregion
 
@@ -427,11 +427,11 @@ namespace LayoutIndicator.App_Code.Forms
         /// </summary>
         private void primaryColorButton_Click(object sender, EventArgs e)
         {
-            var _settings = settings;
-            this.colorDialog.Color = _settings.primaryColor;
+            var layoutSettings = settings;
+            this.colorDialog.Color = layoutSettings.primaryColor;
             if (this.colorDialog.ShowDialog() != DialogResult.OK) return;
             primaryColorButton.BackColor = this.colorDialog.Color;
-            _settings.primaryColor = this.colorDialog.Color;
+            layoutSettings.primaryColor = this.colorDialog.Color;
             UpdateSettings(true);
         }
 
@@ -456,21 +456,21 @@ namespace LayoutIndicator.App_Code.Forms
 
         private void flyBackgroundButton_Click(object sender, EventArgs e)
         {
-            var _settings = settings;
-            this.colorDialog.Color = _settings.flyBackgroundColor;
+            var layoutSettings = settings;
+            this.colorDialog.Color = layoutSettings.flyBackgroundColor;
             if (this.colorDialog.ShowDialog() != DialogResult.OK) return;
             flyBackgroundButton.BackColor = this.colorDialog.Color;
-            _settings.flyBackgroundColor = this.colorDialog.Color;
+            layoutSettings.flyBackgroundColor = this.colorDialog.Color;
             UpdateSettings();
         }
 
         private void flyTextColorButton_Click(object sender, EventArgs e)
         {
-            var _settings = settings;
-            this.colorDialog.Color = _settings.flyTextColor;
+            var layoutSettings = settings;
+            this.colorDialog.Color = layoutSettings.flyTextColor;
             if (this.colorDialog.ShowDialog() != DialogResult.OK) return;
             flyTextColorButton.BackColor = this.colorDialog.Color;
-            _settings.flyTextColor = this.colorDialog.Color;
+            layoutSettings.flyTextColor = this.colorDialog.Color;
             UpdateSettings();
         }
 
@@ -479,12 +479,12 @@ namespace LayoutIndicator.App_Code.Forms
             // Index 0 is the auto entry and is stored as an empty code; any other entry stores its
             // key.
             var flagCode = flagComboBox.SelectedIndex == 0 ? "" : flagComboBox.SelectedItem.ToString();
-            var _settings = settings;
+            var layoutSettings = settings;
             // Saving is skipped when the code is unchanged, which is the case for the selection
             // that InitFlagComboBox and SetState make from the stored value.
-            if (flagCode != _settings.flagCode)
+            if (flagCode != layoutSettings.flagCode)
             {
-                _settings.flagCode = flagCode;
+                layoutSettings.flagCode = flagCode;
                 UpdateSettings(true);
                 IndicationManager.ForceUpdateAll();
             }
@@ -1254,7 +1254,7 @@ namespace LayoutIndicator.App_Code.Forms
             this.Name = "LayoutSettingsForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "LayoutSettingsForm";
-            this.Load += this.LayoutSettingsForm_LoadAsync;
+            this.Load += this.LayoutSettingsForm_Load;
             this.layoutTabControl.ResumeLayout(false);
             this.primaryTabPage.ResumeLayout(false);
             this.flyIndicatorGroupBox.ResumeLayout(false);

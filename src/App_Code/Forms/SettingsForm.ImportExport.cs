@@ -131,13 +131,13 @@ namespace LayoutIndicator.App_Code.Forms
                         {
                             // Only a one-pair object is read; an object of any other size still
                             // adds the key, with an empty inner dictionary.
-                            case var _ when ((JsonObject) level2Object).Count == 1:
+                            case var _ when level2Object.Count == 1:
                             {
-                                var innerKey = ((JsonObject) level2Object).Keys.FirstOrDefault();
+                                var innerKey = level2Object.Keys.FirstOrDefault();
                                 // ToString gives the value as JSON text, so a string comes back in
                                 // quotes and still escaped. Trim removes the quotes, and each
                                 // import branch undoes the escapes it expects.
-                                var innerValue = ((JsonObject) level2Object)[innerKey].ToString().Trim('"');
+                                var innerValue = level2Object[innerKey].ToString().Trim('"');
                                 innerDictionary.Add(innerKey, innerValue);
                                 break;
                             }
@@ -180,10 +180,10 @@ namespace LayoutIndicator.App_Code.Forms
                 // The short type name becomes the type tag. Import knows only UInt32, Int32,
                 // Color, Boolean, String, Font, StringCollection and xml; a setting of any other
                 // type is written but ignored when read back.
-                var valueTypeName = settingVal.GetType();
+                var valueType = settingVal.GetType();
                 // Colours are stored as a signed ARGB integer so import can rebuild them with
                 // Color.FromArgb; opaque red 0xFFFF0000 is written as -65536.
-                var settingValue = valueTypeName.Name switch
+                var settingValue = valueType.Name switch
                 {
                     "Color" => ((Color) settingVal).ToArgb().ToString(),
                     _ => settingsProperty.SerializedValue.ToString()
@@ -191,14 +191,14 @@ namespace LayoutIndicator.App_Code.Forms
 
                 // FontConverter text follows the current culture; import retries in a second form
                 // when it does not parse.
-                if (valueTypeName.Name == "Font")
+                if (valueType.Name == "Font")
                 {
                     settingValue = new FontConverter().ConvertToString(settingVal);
                 }
 
                 var dic = new Dictionary<string, string>
                 {
-                    {valueTypeName.Name, settingValue}
+                    {valueType.Name, settingValue}
                 };
 
                 // This string is tagged xml instead of String, so import sends it to the branch
@@ -220,10 +220,9 @@ namespace LayoutIndicator.App_Code.Forms
             {
                 var code = Crypto.makeRegistrationCodeByMail(Settings.Default.ownerMail);
 
-                var codeType = code.GetType();
                 var dic = new Dictionary<string, string>
                 {
-                    {codeType.Name, code}
+                    {code.GetType().Name, code}
                 };
 
                 dataCollection.Add("RegistrationCode", dic);
@@ -283,16 +282,16 @@ namespace LayoutIndicator.App_Code.Forms
             {
                 var currentData = ConvertFromJsonValue(File.ReadAllText(fileName));
                 var regCode = "";
-                var layoutSettingsListFlag = false;
+                var hasLayoutSettingsList = false;
                 foreach (var pair in currentData)
                 {
                     var varName = pair.Key;
                     // Only the first inner pair is read: its key is the type tag and its value the
                     // text. An empty inner dictionary makes ElementAt throw, which ends the whole
                     // import in the outer catch.
-                    var pairValue = pair.Value.ElementAt(0);
-                    var varType = pairValue.Key;
-                    var varValue = pairValue.Value;
+                    var typeAndValue = pair.Value.ElementAt(0);
+                    var varType = typeAndValue.Key;
+                    var varValue = typeAndValue.Value;
                     MainForm.Log("valueType: " + varType, "");
                     MainForm.Log("key: " + varName, "");
                     // The registration code is masked in the log.
@@ -317,7 +316,7 @@ namespace LayoutIndicator.App_Code.Forms
 
                     if (varName == "layoutSettingsList")
                     {
-                        layoutSettingsListFlag = true;
+                        hasLayoutSettingsList = true;
                     }
 
                     // Failures are caught per setting, including names this build does not have,
@@ -422,7 +421,7 @@ namespace LayoutIndicator.App_Code.Forms
 
                 // A file without per-layout settings clears them instead of keeping the current
                 // ones, so the storage reload below starts empty.
-                if (!layoutSettingsListFlag) 
+                if (!hasLayoutSettingsList) 
                     Settings.Default["layoutSettingsList"] = "";
 
                 // Reloaded last so it sees every value written above; the indicators then show
@@ -565,13 +564,13 @@ namespace LayoutIndicator.App_Code.Forms
         /// </summary>
         private void saveExclusions()
         {
-            var _exclusionsList = new StringCollection();
+            var exclusionsList = new StringCollection();
             foreach (string item in exclusionsListBox.Items)
             {
-                _exclusionsList.Add(item);
+                exclusionsList.Add(item);
             }
 
-            Settings.Default.exclusionsList = _exclusionsList;
+            Settings.Default.exclusionsList = exclusionsList;
             Settings.Default.Save();
 
             refresh();
@@ -619,8 +618,7 @@ namespace LayoutIndicator.App_Code.Forms
         private void exclusionsListBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             // With no selection this is null, which clears the edit box.
-            var item = exclusionsListBox.SelectedItem as string ?? string.Empty;
-            appNameEditBox.Text = item;
+            appNameEditBox.Text = exclusionsListBox.SelectedItem as string ?? string.Empty;
             appNameEditBox.Focus();
         }
 
@@ -726,10 +724,10 @@ namespace LayoutIndicator.App_Code.Forms
             {
                 var comboBox = sender as ComboBox;
                 var langValue = comboBox.Items[e.Index].ToString();
-                var value = uint.Parse(comboBox.Tag.ToString());
-                value = SystemLanguage.IsMonoLanguage() ? 0 : value;
-                string systemLanguage = value < SystemLanguage.Count()
-                    ? SystemLanguage.TwoLettersByIndex(value)?.ToUpper()
+                var languageIndex = uint.Parse(comboBox.Tag.ToString());
+                languageIndex = SystemLanguage.IsMonoLanguage() ? 0 : languageIndex;
+                string systemLanguage = languageIndex < SystemLanguage.Count()
+                    ? SystemLanguage.TwoLettersByIndex(languageIndex)?.ToUpper()
                     : null;
                 // The __auto item shows the flag of the system language.
                 var flagKey = langValue == "__auto" ? systemLanguage : langValue;
@@ -737,14 +735,14 @@ namespace LayoutIndicator.App_Code.Forms
                 var font = new Font("Consolas", 10);
                 // Keeps at most five characters and lowercases them: __auto gives __aut, which
                 // maps to auto; RU gives ru.
-                Func<string, string> toKey = (_value) =>
+                Func<string, string> toKey = (text) =>
                 {
-                    var tmp = _value.Length > 5 ? _value.Substring(0, 5) : _value;
-                    if (tmp == "__aut")
+                    var shortCode = text.Length > 5 ? text.Substring(0, 5) : text;
+                    if (shortCode == "__aut")
                     {
-                        tmp = "auto";
+                        shortCode = "auto";
                     }
-                    return tmp.ToLower();
+                    return shortCode.ToLower();
                 };
                 if (flagImage != null)
                 {
@@ -902,9 +900,9 @@ namespace LayoutIndicator.App_Code.Forms
             }
 
             // True only when the stored value actually changes; it is passed on to SaveAndRefresh.
-            var check = !(Settings.Default.isPaintTaskbar == isPaintTaskbar.Checked);
+            var isPaintTaskbarChanged = !(Settings.Default.isPaintTaskbar == isPaintTaskbar.Checked);
             Settings.Default.isPaintTaskbar = isPaintTaskbar.Checked;
-            SaveAndRefresh(check);
+            SaveAndRefresh(isPaintTaskbarChanged);
             // Turning painting off undoes the taskbar colouring and transparency after the new
             // value is saved.
             if (!isPaintTaskbar.Checked)

@@ -81,9 +81,9 @@ namespace LayoutIndicator.App_Code.Forms
         /// </summary>
         private void CrashTest(int tryCount = 1000)
         {
-            for (int iterator = 0; iterator < tryCount; iterator++)
+            for (int step = 0; step < tryCount; step++)
             {
-                log.Invoke($"crash test. step {iterator}");
+                log.Invoke($"crash test. step {step}");
 
                 // Alternates 0 and 1, so 1000 steps give 500 switches each way.
                 MainForm.currentLayoutIndex = MainForm.currentLayoutIndex == 1 ? 0 : 1;
@@ -228,19 +228,19 @@ namespace LayoutIndicator.App_Code.Forms
 
             int cursorXOffset = Properties.Settings.Default.cursorFormXOffset;
             CursorXOffsetLabel.Text = cursorXOffset + "px";
-            CursorXOffsetBar.Value = Convert.ToInt32(cursorXOffset);
+            CursorXOffsetBar.Value = cursorXOffset;
 
             int cursorYOffset = Properties.Settings.Default.cursorFormYOffset;
             CursorYOffsetLabel.Text = cursorYOffset + "px";
-            CursorYOffsetBar.Value = Convert.ToInt32(cursorYOffset);
+            CursorYOffsetBar.Value = cursorYOffset;
 
             int caretXOffset = Properties.Settings.Default.caretFormXOffset;
             CaretXOffsetLabel.Text = caretXOffset + "px";
-            CaretXOffsetBar.Value = Convert.ToInt32(caretXOffset);
+            CaretXOffsetBar.Value = caretXOffset;
 
             int caretYOffset = Properties.Settings.Default.caretFormYOffset;
             CaretYOffsetLabel.Text = caretYOffset + "px";
-            CaretYOffsetBar.Value = Convert.ToInt32(caretYOffset);
+            CaretYOffsetBar.Value = caretYOffset;
 
             // An out-of-range stored percentage is normalized and written back into settings. It
             // is not saved here, but when this runs inside DoSaveAndRefresh the Save that follows
@@ -274,8 +274,8 @@ namespace LayoutIndicator.App_Code.Forms
                     exclusionsListBox.Items.Add(s);
 
             langChangeComboBox.SelectedIndex = (int) Properties.Settings.Default.currentLangIndex;
-            bool isCursorIndicatorDisabled = !isShowMPLabel.Checked && !Properties.Settings.Default.isShowFlags;
-            MPFlySizeLabel.Enabled = cursorIndicatorSizeLabel.Enabled = caretSizeValueLabel.Enabled = MPFlySizeBar.Enabled = isCursorIndicatorDisabled;
+            bool isCursorSizeAdjustable = !isShowMPLabel.Checked && !Properties.Settings.Default.isShowFlags;
+            MPFlySizeLabel.Enabled = cursorIndicatorSizeLabel.Enabled = caretSizeValueLabel.Enabled = MPFlySizeBar.Enabled = isCursorSizeAdjustable;
             cursorIndicatorGroupBox.Enabled = isShowMPFly.Checked;
             caretIndicatorGroupBox.Enabled = isShowCaretFly.Checked;
 
@@ -298,11 +298,11 @@ namespace LayoutIndicator.App_Code.Forms
 
             cursorAutoHideBar.Value = Properties.Settings.Default.cursorAutoHideSeconds;
             caretAutoHideBar.Value = Properties.Settings.Default.caretAutoHideSeconds;
-            var notHide = MainForm.StringsResourceManager.GetString("offShort");
+            var offText = MainForm.StringsResourceManager.GetString("offShort");
             // -1 is the "off" value for auto-hide and is shown with the localized "off" text
             // instead of seconds.
-            cursorAutoHideValueLabel.Text = cursorAutoHideBar.Value == -1 ? notHide : cursorAutoHideBar.Value + "s";
-            caretAutoHideValueLabel.Text = caretAutoHideBar.Value == -1 ? notHide : caretAutoHideBar.Value + "s";
+            cursorAutoHideValueLabel.Text = cursorAutoHideBar.Value == -1 ? offText : cursorAutoHideBar.Value + "s";
+            caretAutoHideValueLabel.Text = caretAutoHideBar.Value == -1 ? offText : caretAutoHideBar.Value + "s";
 
             if (Properties.Settings.Default.isRegister)
             {

@@ -450,9 +450,9 @@ namespace LayoutIndicator.App_Code.Forms
                 }, "SettingsForm.LoadLocalizedStrings", "SettingsForm");
 
                 var arabicTranslatorString  = resourceManager.GetString("arabicTranslatorLabel");
-                if (FindControlRecursive(this, "arabicTranslatorAuthorLabel") is Control item2)
+                if (FindControlRecursive(this, "arabicTranslatorAuthorLabel") is Control translatorLabel)
                 {
-                    setLocalizationText(item2, string.Format(arabicTranslatorString, "Sample Translator - translator@mail.example"));
+                    setLocalizationText(translatorLabel, string.Format(arabicTranslatorString, "Sample Translator - translator@mail.example"));
                 }
 
                 LayoutIndicator.Forms.MainForm.localizeControlOnForm(this);
@@ -506,10 +506,10 @@ namespace LayoutIndicator.App_Code.Forms
 
             using Process currentProcess = Process.GetCurrentProcess();
             string appPath = currentProcess.MainModule.FileName;
-            string isReg = Properties.Settings.Default.isRegister ? "зарегистрировано" : "пробная версия";
+            string registrationStatus = Properties.Settings.Default.isRegister ? "зарегистрировано" : "пробная версия";
             WriteToDevLog("Место установки: " + PathForDevLog(appPath));
             WriteToDevLog("Рабочая папка: " + PathForDevLog(FileHelper.dataPath));
-            WriteToDevLog("Статус регистрации: " + isReg);
+            WriteToDevLog("Статус регистрации: " + registrationStatus);
 
             WriteToDevLog("");
             WriteToDevLog("Индикатор возле курсора");
@@ -535,24 +535,22 @@ namespace LayoutIndicator.App_Code.Forms
                 WriteToDevLog(string.Format("#{0} left, top: {1}, {2}; width x height: {3}x{4}",
                     item.index, screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, screen.Bounds.Height));
 
-                int f_w, f_h;
-                SizeF s;
+                int formWidth, formHeight;
+                SizeF labelSize;
                 using (var g = indicatorForm.CreateGraphics()) {
-                    s = g.MeasureString(currentLayoutName.ToUpper(), Properties.Settings.Default.screenLabelFont);
+                    labelSize = g.MeasureString(currentLayoutName.ToUpper(), Properties.Settings.Default.screenLabelFont);
                     // The float size is truncated toward zero (57.8 becomes 57). The log shows
                     // both the truncated and the raw values, and the position below is computed
                     // from the truncated ones.
-                    f_w = (int)s.Width;
-                    f_h = (int)s.Height;
+                    formWidth = (int)labelSize.Width;
+                    formHeight = (int)labelSize.Height;
                     g.Dispose();
                 }
-                WriteToDevLog($"  Размеры формы индикатора: {f_w}x{f_h}");
-                WriteToDevLog(string.Format("  Размеры надписи: {0}x{1}", s.Width, s.Height));
-                Point point = ScreenIndicator.GetScreenLabelPosition(screen, f_w, f_h);
-                int f_x = point.X;
-                int f_y = point.Y;
+                WriteToDevLog($"  Размеры формы индикатора: {formWidth}x{formHeight}");
+                WriteToDevLog(string.Format("  Размеры надписи: {0}x{1}", labelSize.Width, labelSize.Height));
+                Point point = ScreenIndicator.GetScreenLabelPosition(screen, formWidth, formHeight);
 
-                WriteToDevLog("  Координаты формы: " + f_x + ", " + f_y);
+                WriteToDevLog("  Координаты формы: " + point.X + ", " + point.Y);
             }
 
             WriteToDevLog("");
@@ -576,18 +574,17 @@ namespace LayoutIndicator.App_Code.Forms
             if (Properties.Settings.Default.isByTrayIndicator)
             {
                 WriteToDevLog("UI Automation: чтение системного индикатора…");
-                int i;
+                int layoutIndex;
                 try {
-int i_ = await SystrayWindowsIndicator.ReadLayoutIndexAsync();
-i = i_;
-} catch (System.Exception _ex) {
-// The error is logged only if this snapshot is still current. Either way the method returns, so
-// the two result lines below are skipped after a failure.
-if (!IsDisposed && !Disposing && version == devLogVersion) {
-WriteToDevLog("Ошибка чтения системного индикатора: " + _ex.Message);
-}
-return;
-}
+                    layoutIndex = await SystrayWindowsIndicator.ReadLayoutIndexAsync();
+                } catch (System.Exception ex) {
+                    // The error is logged only if this snapshot is still current. Either way the
+                    // method returns, so the two result lines below are skipped after a failure.
+                    if (!IsDisposed && !Disposing && version == devLogVersion) {
+                        WriteToDevLog("Ошибка чтения системного индикатора: " + ex.Message);
+                    }
+                    return;
+                }
 
                 // Same check after the second await. Reading the tray indicator can take long
                 // enough for the form to close or a newer snapshot to start.
@@ -595,10 +592,10 @@ return;
                     return;
 
                 // A negative index means no layout was matched from the tray indicator.
-                string langFound = i >= 0 ? "успех" : "провал";
+                string layoutFoundDescription = layoutIndex >= 0 ? "успех" : "провал";
                 string elementFoundDescription = SystrayWindowsIndicator.IsAutomationElementFound ? "успех" : "провал";
                 WriteToDevLog("Поиск элемента системного индикатора: " + elementFoundDescription);
-                WriteToDevLog("Поиск раскладки по системному индикатору: " + langFound);
+                WriteToDevLog("Поиск раскладки по системному индикатору: " + layoutFoundDescription);
             }
         }
 
