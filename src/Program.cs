@@ -210,14 +210,14 @@ namespace LayoutIndicator
                     StartUpLog(string.Format("{0}\n||| {1}\n||| {2}\n||| {3}\n|||{4}\n|||",
                         e, e.StackTrace, e.InnerException, e.Message, e.InnerException?.Message));
                 }
-                catch (Exception ex)
+                catch
                 {
                     try
                     {
                         StartUpLog(string.Format("{0}\n||| {1}\n||| {2}\n||| {3}\n|||{4}\n|||",
                         e, e.StackTrace, e.InnerException, e.Message, e.InnerException?.Message));
                     }
-                    catch (Exception exx)
+                    catch
                     {
                     }
                 }
