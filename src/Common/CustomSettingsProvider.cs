@@ -61,8 +61,7 @@ public class CustomSettingsProvider : SettingsProvider {
 		// the same layout SetPropertyValues writes.
 		var node = doc.SelectSingleNode("/configuration/userSettings/" + property.Name);
 		if (node != null) {
-		    string storedValue = node.InnerText;
-		    value.SerializedValue = storedValue;
+		    value.SerializedValue = node.InnerText;
 		}
 		else {
 		    if (property.DefaultValue != null) {

@@ -68,10 +68,10 @@ namespace LayoutIndicator.Indicators
                     return;
                 }
 
-                var rangeFromLastSoundOnSwitch_ = DateTime.Now.Subtract(onSwitchDateTime);
+                var timeFromLastSwitch = DateTime.Now.Subtract(onSwitchDateTime);
                 // Checking days first covers an onSwitchDateTime that was never set, whose span
                 // from DateTime.MinValue runs to years.
-                if (rangeFromLastSoundOnSwitch_.TotalDays > 1)
+                if (timeFromLastSwitch.TotalDays > 1)
                 {
                     Log("Погасили звук про превышению времени (> 1 дня)");
 
@@ -80,10 +80,10 @@ namespace LayoutIndicator.Indicators
                 else
                 {
                     // Whole seconds, truncated. For example, 2999 ms counts as 2.
-                    ulong rangeFromLastSoundOnSwitch = (((ulong)DateTime.Now.Subtract(onSwitchDateTime).TotalMilliseconds) / 1000);
-                    if (rangeFromLastSoundOnSwitch >= (ulong)layoutSettings.soundOffSeconds)
+                    ulong secondsFromLastSwitch = (((ulong)DateTime.Now.Subtract(onSwitchDateTime).TotalMilliseconds) / 1000);
+                    if (secondsFromLastSwitch >= (ulong)layoutSettings.soundOffSeconds)
                     {
-                        Log($"Погасили звук про превышению времени ({DateTime.Now} - {onSwitchDateTime} = {rangeFromLastSoundOnSwitch}, >= {layoutSettings.soundOffSeconds})");
+                        Log($"Погасили звук про превышению времени ({DateTime.Now} - {onSwitchDateTime} = {secondsFromLastSwitch}, >= {layoutSettings.soundOffSeconds})");
 
                         IsOn = false;
                     }
@@ -92,13 +92,13 @@ namespace LayoutIndicator.Indicators
         }
         public static void checkOnByTime()
         {
-            var current_layout_settings = MainForm.currentLayoutSettings;
+            var layoutSettings = MainForm.currentLayoutSettings;
             
-            if (current_layout_settings.isPlaySoundOnType && current_layout_settings.isOnSoundAfterTime)
+            if (layoutSettings.isPlaySoundOnType && layoutSettings.isOnSoundAfterTime)
             {
                 if (!IsOn)
                 {
-                    var action = new Action(() =>
+                    var turnSoundOn = new Action(() =>
                     {
                         IsOn = true;
                         onSwitchDateTime = DateTime.Now;
@@ -113,16 +113,16 @@ namespace LayoutIndicator.Indicators
                     {
                         Log("Включаем звук про прошествую времени бездействия (> 1 дня)");
                         
-                        action.Invoke();
+                        turnSoundOn.Invoke();
                     }
                     else
                     {
                         var secondsFromLastTyping = (((ulong)DateTime.Now.Subtract(lastTypingDateTime).TotalMilliseconds) / 1000);
-                        if (secondsFromLastTyping >= (ulong)current_layout_settings.soundOnSeconds)
+                        if (secondsFromLastTyping >= (ulong)layoutSettings.soundOnSeconds)
                         {
-                            Log($"Включаем звук про превышению времени ({DateTime.Now} - {lastTypingDateTime} = {secondsFromLastTyping}, >= {current_layout_settings.soundOnSeconds})");
+                            Log($"Включаем звук про превышению времени ({DateTime.Now} - {lastTypingDateTime} = {secondsFromLastTyping}, >= {layoutSettings.soundOnSeconds})");
                             
-                            action.Invoke();
+                            turnSoundOn.Invoke();
                         }
                     }
 
@@ -139,12 +139,12 @@ namespace LayoutIndicator.Indicators
             foreach (string fileName in fileNames)
             {
                 var filePath = Path.Combine(FileHelper.dataPath, fileName);
-                var assemblyName = "LayoutIndicator.DllForIrrKlang." + fileName;
+                var resourceName = "LayoutIndicator.DllForIrrKlang." + fileName;
 
                 // Existing files are never overwritten.
                 if (!File.Exists(filePath))
                 {
-                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(assemblyName))
+                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                     using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
                     {
                         stream.CopyTo(fileStream);

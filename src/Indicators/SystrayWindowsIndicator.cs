@@ -35,7 +35,7 @@ namespace LayoutIndicator.Indicators {
                 .ToArray();
         }
         private static readonly Action<string> Log = text => { MainForm.Log(text, nameof(SystrayWindowsIndicator)); };
-        private static readonly ElementNodePool NodePoll = new ElementNodePool(1000);
+        private static readonly ElementNodePool NodePool = new ElementNodePool(1000);
 
         static IUIAutomationElement _firstTaskbarRoot = null;
         static SystemLanguage.LanguageInfo[] languages = Array.Empty<SystemLanguage.LanguageInfo>();
@@ -188,7 +188,7 @@ namespace LayoutIndicator.Indicators {
             _lastTaskbarGrandChildParentIndex = null;
             _lastTaskbarGrandChildIndex = null;
             elementFound = false;
-            NodePoll.Reset();
+            NodePool.Reset();
         }
         static IUIAutomationElement ElementFromHandle(IntPtr handle) {
             var result = Automation.ElementFromHandle(handle);
@@ -233,7 +233,7 @@ namespace LayoutIndicator.Indicators {
             List<WindowHandle> tbChildrenList = TaskbarWindow.getChildrenList();
             Log("taskbarChildList:");
             foreach (WindowHandle tbChild in tbChildrenList) {
-                Log($"taskbarChild: {tbChild}; {((IntPtr)tbChild.Handle).ToInt64():X}");
+                Log($"taskbarChild: {tbChild}; {tbChild.Handle.ToInt64():X}");
                 var element = ElementFromHandle(tbChild.Handle);
                 if (element != null) {
                     result.Add(new ElementNode {
@@ -384,7 +384,7 @@ namespace LayoutIndicator.Indicators {
                 };
                 Log("systemIndicatorNode.Name: " + indicatorNode?.Name);
                 elementFound = _systemIndicatorNode != null;
-                NodePoll.Reset();
+                NodePool.Reset();
             } else {
                 Log($"Взяли индикатор из кэша _systemIndicator = {_systemIndicatorNode}, Name = {_systemIndicatorNode?.Name}");
             }
@@ -545,7 +545,7 @@ namespace LayoutIndicator.Indicators {
             }
             return node;
         }
-        static Dictionary<CultureInfo, string> _langNameW10List = new Dictionary<CultureInfo, string>();
+        static Dictionary<CultureInfo, string> _localizedLanguageNames = new Dictionary<CultureInfo, string>();
         /// <summary>
         /// Reads the localized language name from private CultureInfo internals by reflection. If
         /// the field or its data is absent, null is returned, and callers treat that as no
@@ -553,7 +553,7 @@ namespace LayoutIndicator.Indicators {
         /// property, while a missing field is looked up again on every call.
         /// </summary>
         static string GetLocalizedLanguageName(CultureInfo culture) {
-            if (_langNameW10List.TryGetValue(culture, out var value)) {
+            if (_localizedLanguageNames.TryGetValue(culture, out var value)) {
                 return value;
             }
             // Находим приватное поле m_cultureData
@@ -571,7 +571,7 @@ namespace LayoutIndicator.Indicators {
                     name: "SLOCALIZEDLANGUAGE",
                     bindingAttr: BindingFlags.Instance | BindingFlags.NonPublic)?
                 .GetValue(cultureData) as string;
-            _langNameW10List[culture] = result;
+            _localizedLanguageNames[culture] = result;
             return result;
         }
         /// <summary>
@@ -786,10 +786,10 @@ namespace LayoutIndicator.Indicators {
                 var tbc = TaskbarChildList();
                 tbc.Reverse();
                 foreach (var root in tbc) {
-                    var root2 = LoadElementChildren(root);
-                    if (root2 != null) {
-                        Log($"Загрузили дерево: {root2.Children?.Count}");
-                        systemIndicator = SystemIndicatorFromTree(root2);
+                    var loadedRoot = LoadElementChildren(root);
+                    if (loadedRoot != null) {
+                        Log($"Загрузили дерево: {loadedRoot.Children?.Count}");
+                        systemIndicator = SystemIndicatorFromTree(loadedRoot);
                         if (systemIndicator != null) {
                             Log($"Нашли индикатор по потомку таскбара: {systemIndicator}");
                             break;
@@ -801,8 +801,8 @@ namespace LayoutIndicator.Indicators {
                     var taskbarChildren = TaskbarWindow.getChildrenList();
                     bool isFound = false;
                     foreach (WindowHandle taskbarChild in taskbarChildren) {
-                        foreach (WindowHandle taskbarChildParent in taskbarChild.getChildrenList()) {
-                            var element = ElementFromHandle(taskbarChildParent.Handle);
+                        foreach (WindowHandle grandChildWindow in taskbarChild.getChildrenList()) {
+                            var element = ElementFromHandle(grandChildWindow.Handle);
                             if (element != null) {
                                 var root = LoadElementChildren(new ElementNode {
                                     Element = element,
@@ -906,10 +906,10 @@ namespace LayoutIndicator.Indicators {
             // These indices follow the unreversed FindWindowEx order and are stored that way for
             // TryFindInLastKnownPlace.
             for (int parentIndex = 0; parentIndex < taskbarChildren.Count; parentIndex++) {
-                var second = taskbarChildren[parentIndex].getChildrenList();
+                var secondChildren = taskbarChildren[parentIndex].getChildrenList();
 
-                for (int childIndex = 0; childIndex < second.Count; childIndex++) {
-                    var element = ElementFromHandle(second[childIndex].Handle);
+                for (int childIndex = 0; childIndex < secondChildren.Count; childIndex++) {
+                    var element = ElementFromHandle(secondChildren[childIndex].Handle);
                     if (element == null) {
                         continue;
                     }
@@ -939,7 +939,7 @@ namespace LayoutIndicator.Indicators {
                                 ? null
                                 : FindDirectChildAutomationIndexByHandle(
                                     parentElement,
-                                    second[childIndex].Handle);
+                                    secondChildren[childIndex].Handle);
 
                         if (secondLevelIndex != null) {
                             rootPrefix = new[] { topLevelIndex.Value, secondLevelIndex.Value };
@@ -1311,7 +1311,7 @@ namespace LayoutIndicator.Indicators {
             }
 
             public override string ToString() {
-                return $"0x{((IntPtr)Handle).ToInt64():X}";
+                return $"0x{Handle.ToInt64():X}";
             }
         }
 
@@ -1399,7 +1399,7 @@ namespace LayoutIndicator.Indicators {
         private static int GetLayoutIndexByIndicatorText(string indicatorText) {
             SystemLanguage.LanguageInfo[] inputLanguages = languages;
             (int maxLength, int bestIndex) = (0, -1);
-            (int maxLength, int bestIndex) nativeNameResult = (0, -1);
+            (int maxLength, int bestIndex) localizedNameResult = (0, -1);
 
             for (int i = 0; i < inputLanguages.Length; i++) {
                 SystemLanguage.LanguageInfo lang = inputLanguages[i];
@@ -1412,19 +1412,18 @@ namespace LayoutIndicator.Indicators {
                     bestIndex = i;
                 }
 
-                // Проверка nativeNameResult
+                // Проверка localizedNameResult
                 if (indicatorText.Contains(GetLocalizedLanguageName(lang.Culture) ?? string.Empty)) {
-                    var nativeName = GetLocalizedLanguageName(lang.Culture);
-                    if (nativeName?.Length > nativeNameResult.maxLength) {
-                        nativeNameResult.maxLength = nativeName.Length;
-                        nativeNameResult.bestIndex = i;
+                    var localizedName = GetLocalizedLanguageName(lang.Culture);
+                    if (localizedName?.Length > localizedNameResult.maxLength) {
+                        localizedNameResult.maxLength = localizedName.Length;
+                        localizedNameResult.bestIndex = i;
                     }
                 }
             }
 
             // Выбираем наилучший результат
-            int result = bestIndex != -1 ? bestIndex : nativeNameResult.bestIndex;
-            return result == -1 ? -1 : result;
+            return bestIndex != -1 ? bestIndex : localizedNameResult.bestIndex;
         }
         /// <summary>
         /// Reads up to three times and stops at the first non-negative index. The app-running check
@@ -1498,7 +1497,7 @@ namespace LayoutIndicator.Indicators {
 
             SystemLanguage.LanguageInfo[] inputLanguages = languages;
 
-            var tbrootNode = TaskbarElementRoot;
+            var taskbarRootNode = TaskbarElementRoot;
 
             var taskbarChildren = TaskbarChildList();
             taskbarChildren.Reverse();
@@ -1510,18 +1509,18 @@ namespace LayoutIndicator.Indicators {
 
                 var root = LoadElementChildren(tbc);
 
-                tbrootNode.AddChild(root);
+                taskbarRootNode.AddChild(root);
             }
 
             index = 0;
 
-            var taskbarChildren2 = TaskbarWindow.getChildrenList();
+            var childWindows = TaskbarWindow.getChildrenList();
 
-            foreach (WindowHandle tbc in taskbarChildren2) {
-                var taskbarChildren3 = tbc.getChildrenList();
+            foreach (WindowHandle childWindow in childWindows) {
+                var grandChildWindows = childWindow.getChildrenList();
 
-                foreach (WindowHandle tbc2 in taskbarChildren3) {
-                    var element = ElementFromHandle(tbc2.Handle);
+                foreach (WindowHandle grandChildWindow in grandChildWindows) {
+                    var element = ElementFromHandle(grandChildWindow.Handle);
 
                     // element is null when the window has no live automation element. The node
                     // then gets no children, and its name ends with an empty segment.
@@ -1530,7 +1529,7 @@ namespace LayoutIndicator.Indicators {
                         Name = $"потомок таскбара второго уровня. #{index} {element?.CurrentName}"
                     });
 
-                    tbrootNode.AddChild(root);
+                    taskbarRootNode.AddChild(root);
 
                     index++;
                 }
@@ -1555,9 +1554,9 @@ namespace LayoutIndicator.Indicators {
                 inputLanguagesNode.AddChild(node);
             }
 
-            tbrootNode.AddChild(inputLanguagesNode);
+            taskbarRootNode.AddChild(inputLanguagesNode);
 
-            var json = JsonSerializer.Serialize(tbrootNode, options);
+            var json = JsonSerializer.Serialize(taskbarRootNode, options);
             File.WriteAllText(filePath, json, Encoding.UTF8);
 
             Log($"Файл дерева элементов таксбара и раскладок сохранён. {json.Length}");

@@ -104,12 +104,12 @@ namespace LayoutIndicator.App_Code.Helpers
                         ComboBox comboBox = comboList[i];
                         // comboList must not be longer than the returned code list, or the
                         // exception below is logged and later boxes stay unset.
-                        string comboSettings = SettingsFlagCodeList()[i];
+                        string flagCode = SettingsFlagCodeList()[i];
 
                         comboBox.DrawItem += new DrawItemEventHandler(settingsForm.comboBox1_DrawItem);
                         // A saved code that is not among the items gives IndexOf -1, which clears
                         // the selection.
-                        comboBox.SelectedIndex = comboSettings.Length > 0 ? comboBox.Items.IndexOf(comboSettings) : 0;
+                        comboBox.SelectedIndex = flagCode.Length > 0 ? comboBox.Items.IndexOf(flagCode) : 0;
                         comboBox.Refresh();
                     }
                 }
@@ -125,8 +125,8 @@ namespace LayoutIndicator.App_Code.Helpers
             for (int i = 0; i < comboList.Count; i++)
             {
                 ComboBox comboBox = comboList[i];
-                string comboSettings = SettingsFlagCodeList()[i];
-                comboBox.SelectedIndex = comboSettings.Length > 0 ? comboBox.Items.IndexOf(comboSettings) : 0;
+                string flagCode = SettingsFlagCodeList()[i];
+                comboBox.SelectedIndex = flagCode.Length > 0 ? comboBox.Items.IndexOf(flagCode) : 0;
             }
         }
 
@@ -138,18 +138,18 @@ namespace LayoutIndicator.App_Code.Helpers
             return "";
         }
 
-        public static Flag GetFlagByLangIndex(UInt32 _langIndex)
+        public static Flag GetFlagByLangIndex(UInt32 langIndex)
         {
             // On a single-language system every index uses language 0 for its fallback. This
             // matches the placeholder entry at index 1 in the layout list.
-            string fallbackCode = SystemLanguage.TwoLettersByIndex(SystemLanguage.IsMonoLanguage() ? 0 : _langIndex).ToUpperInvariant();
+            string fallbackCode = SystemLanguage.TwoLettersByIndex(SystemLanguage.IsMonoLanguage() ? 0 : langIndex).ToUpperInvariant();
             List<string> diagnostics = new List<string>();
             string rawSettingsCode = "";
             try
             {
                 // "__auto" in any letter case counts as no selection. Two-letter codes are
                 // upper-cased to match resource names.
-                rawSettingsCode = (GetFlagCodeSettingsByIndex(_langIndex) ?? "").Trim();
+                rawSettingsCode = (GetFlagCodeSettingsByIndex(langIndex) ?? "").Trim();
                 if (string.Equals(rawSettingsCode, "__auto", StringComparison.OrdinalIgnoreCase))
                     rawSettingsCode = "";
                 // Settings store two-letter country selections as ComboBox item names.

@@ -29,15 +29,14 @@ namespace LayoutIndicator.App_Code.Helpers
             layoutSettingsList.Clear();
 
             Action<int, string> setLayoutSettings = (int index, string layoutName) => {
-                LayoutSettings settings = new LayoutSettings(index, layoutName);
-                layoutSettingsList.Add(settings);
+                layoutSettingsList.Add(new LayoutSettings(index, layoutName));
             };
 
             IEnumerable<System.Windows.Forms.InputLanguage> langList = SystemLanguage.List();
             // With a single language only the first layout is read, and a second entry named "fake
             // layout" is added at index 1. Lookups for index 1 then still find an entry.
             int count = SystemLanguage.IsMonoLanguage() ? 1 : langList.Count();
-            for (int i = 0, length = count; i < length; i++)
+            for (int i = 0; i < count; i++)
             {
                 System.Windows.Forms.InputLanguage lang = langList.ElementAt(i);
                 setLayoutSettings(i, lang.LayoutName);
@@ -72,8 +71,7 @@ namespace LayoutIndicator.App_Code.Helpers
             using (StringWriter textWriter = new StringWriter())
             {
                 stringSerializer.Serialize(textWriter, layoutSettingsList);
-                string result = textWriter.ToString();
-                return result;
+                return textWriter.ToString();
             }
         }
 
@@ -158,8 +156,7 @@ namespace LayoutIndicator.App_Code.Helpers
                         // therefore receive the same stored object, and an edit to one shows in
                         // both.
                         int indexRaw = layoutSettingsRawList.FindIndex(0, (LayoutSettings itemRaw) => {
-                            bool r = string.Equals(itemRaw.layoutName, layoutSettings.layoutName, StringComparison.Ordinal);
-                            return r;
+                            return string.Equals(itemRaw.layoutName, layoutSettings.layoutName, StringComparison.Ordinal);
                         });
 
                         // A layout with no stored entry keeps the defaults from MakeFromSystem and
@@ -220,26 +217,22 @@ namespace LayoutIndicator.App_Code.Helpers
         }
 
         public Color PrimaryColorByIndex(UInt32 index) {
-            LayoutSettings settings = GetByIndex(index);
-            return settings.primaryColor;
+            return GetByIndex(index).primaryColor;
         }
 
         public Color FlyBackgroundColorByIndex(UInt32 index)
         {
-            LayoutSettings settings = GetByIndex(index);
-            return settings.flyBackgroundColor;
+            return GetByIndex(index).flyBackgroundColor;
         }
 
         public Color FlyLabelColorByIndex(UInt32 index)
         {
-            LayoutSettings settings = GetByIndex(index);
-            return settings.flyTextColor;
+            return GetByIndex(index).flyTextColor;
         }
 
         public string FlyTextByIndex(UInt32 index)
         {
-            LayoutSettings settings = GetByIndex(index);
-            return settings.alternativeText;
+            return GetByIndex(index).alternativeText;
         }
 
         /// <summary>

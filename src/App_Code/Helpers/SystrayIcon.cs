@@ -59,15 +59,15 @@ namespace LayoutIndicator.App_Code.Helpers {
 				}
 				log("Закончили перекраску пикселей");
 
-				var bmpPtr = IconBitmap.GetHicon();
+				var iconHandle = IconBitmap.GetHicon();
 				// The clone owns its own icon data, so the GetHicon handle can be destroyed right
 				// after.
-				using (var icon = Icon.FromHandle(bmpPtr)) {
+				using (var icon = Icon.FromHandle(iconHandle)) {
 					var newIcon = (Icon)icon.Clone();
 					var oldIcon = SystemTrayMenu.systrayIcon.Icon;
 					SystemTrayMenu.systrayIcon.Icon = newIcon;
 					oldIcon?.Dispose();
-					NativeMethods.DestroyIcon(bmpPtr);
+					NativeMethods.DestroyIcon(iconHandle);
 				}
 			}
 		}
@@ -87,14 +87,14 @@ namespace LayoutIndicator.App_Code.Helpers {
 			}
 			log($"SystemTrayMenu.systrayIcon: {SystemTrayMenu.systrayIcon}; flag.bitmap: {flag.bitmap}");
 			lock (_locker) {
-				var bmpPtr = ((Bitmap)flag.bitmap).GetHicon();
-				if (SystemTrayMenu.systrayIcon.Icon.Handle != bmpPtr) {
-					using (var icon = Icon.FromHandle(bmpPtr)) {
+				var iconHandle = ((Bitmap)flag.bitmap).GetHicon();
+				if (SystemTrayMenu.systrayIcon.Icon.Handle != iconHandle) {
+					using (var icon = Icon.FromHandle(iconHandle)) {
 						var newIcon = (Icon)icon.Clone();
 						var oldIcon = SystemTrayMenu.systrayIcon.Icon;
 						SystemTrayMenu.systrayIcon.Icon = newIcon;
 						oldIcon?.Dispose();
-						NativeMethods.DestroyIcon(bmpPtr);
+						NativeMethods.DestroyIcon(iconHandle);
 					}
 				}
 			}

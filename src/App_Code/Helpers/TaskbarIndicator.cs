@@ -133,23 +133,23 @@ namespace LayoutIndicator.App_Code.Helpers {
 				MainForm.mainForm()?.EnsureTaskbarColorFormsInitialized();
 				// Forms and taskbars are paired by position: form i backs taskbar i. Forms with no
 				// taskbar at their index, and null entries, are skipped.
-				foreach (var val in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
-					if (!TaskbarCollection.IsValidIndex(val.index) || val.value == null)
+				foreach (var entry in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
+					if (!TaskbarCollection.IsValidIndex(entry.index) || entry.value == null)
 						continue;
-					var colorForm = val.value;
-					var taskbarWindow = TaskbarCollection.ByIndex(val.index);
+					var colorForm = entry.value;
+					var taskbarWindow = TaskbarCollection.ByIndex(entry.index);
 					// Forms already over their taskbar are not moved, so repainting only changes
 					// their colour.
 					if (!colorForm.IsOnTaskBar(taskbarWindow)) {
 						colorForm.Hide();
-						val.value.moveOnTaskBar(TaskbarCollection.ByIndex(val.index));
+						entry.value.moveOnTaskBar(TaskbarCollection.ByIndex(entry.index));
 					}
-					val.value.BackColor = color;
+					entry.value.BackColor = color;
 					// Повторно поднимаем backing-форму в нужный Z-порядок даже на pre-Aero Windows,
 					// иначе раскраска становится видимой, но перестает реагировать на клики по трею.
-					val.value.PlaceAsTaskbarBacking(taskbarWindow, true);
-					val.value.Invalidate();
-					LogTaskbarFormState("PaintTaskbarListWithForm", val.index, val.value, taskbarWindow);
+					entry.value.PlaceAsTaskbarBacking(taskbarWindow, true);
+					entry.value.Invalidate();
+					LogTaskbarFormState("PaintTaskbarListWithForm", entry.index, entry.value, taskbarWindow);
 				}
 			}
 			catch (Exception ex) {
@@ -163,13 +163,13 @@ namespace LayoutIndicator.App_Code.Helpers {
 		public static void DumpTaskbarFormsState(string reason) {
 			try {
 				Log($"TaskbarFormsDump start. reason={reason}; forms={MainForm.taskbarColorFormList.Count}; taskbars={TaskbarCollection.Count()}; isUseAero={Settings.Default.isUseAero}; isPaintTaskbar={Settings.Default.isPaintTaskbar}; screenRect={Settings.Default.isScreenRect}; screenLabel={Settings.Default.isScreenLabel}");
-				foreach (var val in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
-					if (!TaskbarCollection.IsValidIndex(val.index)) {
-						Log($"TaskbarFormsDump item. reason={reason}; index={val.index}; validTaskbar=false; formNull={val.value == null}");
+				foreach (var entry in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
+					if (!TaskbarCollection.IsValidIndex(entry.index)) {
+						Log($"TaskbarFormsDump item. reason={reason}; index={entry.index}; validTaskbar=false; formNull={entry.value == null}");
 						continue;
 					}
 
-					LogTaskbarFormState(reason, val.index, val.value, TaskbarCollection.ByIndex(val.index));
+					LogTaskbarFormState(reason, entry.index, entry.value, TaskbarCollection.ByIndex(entry.index));
 				}
 				Log($"TaskbarFormsDump end. reason={reason}");
 			}
@@ -196,14 +196,14 @@ namespace LayoutIndicator.App_Code.Helpers {
 					return;
 				}
 
-				foreach (var val in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
-					if (!TaskbarCollection.IsValidIndex(val.index))
+				foreach (var entry in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
+					if (!TaskbarCollection.IsValidIndex(entry.index))
 						continue;
 
-					var taskbarWindow = TaskbarCollection.ByIndex(val.index);
-					val.value.PlaceAsTaskbarBacking(taskbarWindow, true);
-					val.value.Invalidate();
-					LogTaskbarFormState("PlaceTaskbarBackingForms " + reason, val.index, val.value, taskbarWindow);
+					var taskbarWindow = TaskbarCollection.ByIndex(entry.index);
+					entry.value.PlaceAsTaskbarBacking(taskbarWindow, true);
+					entry.value.Invalidate();
+					LogTaskbarFormState("PlaceTaskbarBackingForms " + reason, entry.index, entry.value, taskbarWindow);
 				}
 			}
 			catch (Exception ex) {
@@ -244,13 +244,13 @@ namespace LayoutIndicator.App_Code.Helpers {
 					return;
 
 				MainForm.mainForm()?.EnsureTaskbarColorFormsInitialized();
-				foreach (var val in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
-					if (!TaskbarCollection.IsValidIndex(val.index))
+				foreach (var entry in MainForm.taskbarColorFormList.Select((value, index) => new { value, index })) {
+					if (!TaskbarCollection.IsValidIndex(entry.index))
 						continue;
 
-					var taskbarWindow = TaskbarCollection.ByIndex(val.index);
-					val.value.EnsureTaskbarBackingMode();
-					val.value.PlaceBehindTaskbar(taskbarWindow, false);
+					var taskbarWindow = TaskbarCollection.ByIndex(entry.index);
+					entry.value.EnsureTaskbarBackingMode();
+					entry.value.PlaceBehindTaskbar(taskbarWindow, false);
 				}
 			}
 			catch (Exception ex) {

@@ -345,20 +345,15 @@ namespace App_Code.Corsair.CorsairSDK
                         for (int i = 0; i < ledColors.Length; i++)
                         {
                             var ledId = new CorsairLedId(ledPositions[i].id);
-                            var a = color.A;
-                            var r = color.R;
-                            var g = color.G;
-                            var b = color.B;
                             // The constructor takes the channels in r, g, b, a order, matching the
                             // field order of CorsairLedColor.
-                            ledColors[i] = new CorsairLedColor(ledId, r, g, b, a);
+                            ledColors[i] = new CorsairLedColor(ledId, color.R, color.G, color.B, color.A);
                         }
                         // Pinning keeps the GC from moving the array while the SDK reads it
                         // through the raw pointer.
                         fixed (CorsairLedColor* ledColorsPtr = ledColors)
                         {
-                            var setColorsResult = CorsairSetLedColors(id, ledColors.Length, (IntPtr)ledColorsPtr);
-                            return setColorsResult == CorsairError.Success;
+                            return CorsairSetLedColors(id, ledColors.Length, (IntPtr)ledColorsPtr) == CorsairError.Success;
                         }
                     }
                 }
